@@ -101,7 +101,7 @@ public static class LocalMail
     // The one a future kind forgets: it opens in the reader, which refuses a
     // row that is not there yet.
     public static bool OpensForEditing(LocalMailKind kind) =>
-        kind is LocalMailKind.Draft or LocalMailKind.Outgoing;
+        kind is LocalMailKind.Draft or LocalMailKind.Outbox;
 
     /// <summary>Settled enough to worry about: failed, or sat long enough.</summary>
     public static bool IsWaiting(LocalMessage m, DateTimeOffset now) =>
@@ -109,7 +109,7 @@ public static class LocalMail
 
     public static MailFolder OutboxFolder(string accountId, int count) =>
         new(OutboxFolderId, accountId, "\x01Outbox", "Outbox", null,
-            FolderRole.Outbox, MessageCount: count, Shown: true, Unread: count);
+            FolderRole.Outbox, MessageCount: count, Selectable: true, UnreadCount: count);
 
     /// <summary>
     /// Local mail as a list row, for the screens that iterate
@@ -118,9 +118,9 @@ public static class LocalMail
     public static MessageSummary ToSummary(LocalMessage m, long folderId) => new(
         Id: -m.Id, FolderId: folderId, Uid: 0, MessageId: null,
         Subject: m.Subject,
-        From: null, FromEmail: null,
-        To: m.ToDisplay,
-        Received: m.Created, Size: m.Size,
+        FromName: null, FromAddress: null,
+        ToDisplay: m.ToDisplay,
+        Date: m.Created, Size: m.Size,
         Flags: MessageFlags.Seen | (m.Kind == LocalMailKind.Draft ? MessageFlags.Draft : 0),
         HasAttachments: m.HasAttachments,
         Preview: m.Kind == LocalMailKind.Sent

@@ -59,23 +59,23 @@ public sealed record SyncDocument
 
 	public string Written { get; init; } = "";
 
-	public FavoritesRow? Favorites { get; init; }
+	public FavoritesRow? Favorites { get; set; }
 
-	public AppearanceRow? Appearance { get; init; }
+	public AppearanceRow? Appearance { get; set; }
 
-	public IReadOnlyList<PinRow> Pins { get; init; } = Array.Empty<PinRow>();
+	public IReadOnlyList<PinRow> Pins { get; set; } = Array.Empty<PinRow>();
 
-	public IReadOnlyList<ReminderRow> Reminders { get; init; } = Array.Empty<ReminderRow>();
+	public IReadOnlyList<ReminderRow> Reminders { get; set; } = Array.Empty<ReminderRow>();
 
-	public IReadOnlyList<RemoteContentRow> RemoteContent { get; init; } = Array.Empty<RemoteContentRow>();
+	public IReadOnlyList<RemoteContentRow> RemoteContent { get; set; } = Array.Empty<RemoteContentRow>();
 
-	public IReadOnlyList<RemoteSenderRow> RemoteContentSenders { get; init; } = Array.Empty<RemoteSenderRow>();
+	public IReadOnlyList<RemoteSenderRow> RemoteContentSenders { get; set; } = Array.Empty<RemoteSenderRow>();
 
-	public IReadOnlyList<RecipientRow> Recipients { get; init; } = Array.Empty<RecipientRow>();
+	public IReadOnlyList<RecipientRow> Recipients { get; set; } = Array.Empty<RecipientRow>();
 
-	public IReadOnlyList<ContactRow> Contacts { get; init; } = Array.Empty<ContactRow>();
+	public IReadOnlyList<ContactRow> Contacts { get; set; } = Array.Empty<ContactRow>();
 
-	public IReadOnlyList<PrimarySenderRow> PrimarySenders { get; init; } = Array.Empty<PrimarySenderRow>();
+	public IReadOnlyList<PrimarySenderRow> PrimarySenders { get; set; } = Array.Empty<PrimarySenderRow>();
 
 	/// <summary>True when there is nothing at all to carry (no field returned — the app uses its built-in defaults).</summary>
 	public bool IsEmpty => Favorites is null && Appearance is null

@@ -21,6 +21,9 @@ public sealed record Account
     /// </summary>
     public string SmtpUsername { get; init; } = "";
 
+    /// <summary>The login the SMTP server is given.</summary>
+    public string SmtpLogin => SmtpUsername.Length == 0 ? Username : SmtpUsername;
+
     public ServerEndpoint Imap { get; init; } = new("", 993, TransportSecurity.SslOnConnect);
     public ServerEndpoint Smtp { get; init; } = new("", 465, TransportSecurity.SslOnConnect);
     public int SortOrder { get; init; }

@@ -143,13 +143,13 @@ public static class VCard
 
         var org = properties.FirstOrDefault(p => p.Name == "ORG");
         return new VCardEntry(
-            FullName: First("FN"),
+            FormattedName: First("FN"),
             Family: components.Count > 0 && components[0].Length > 0 ? components[0] : null,
             Given: components.Count > 1 && components[1].Length > 0 ? components[1] : null,
-            Addresses: addresses.OrderByDescending(e => e.Preferred).Select(e => e.Value).ToList(),
-            Phone: First("TEL") is { } tel ? StripScheme(tel, "tel:") : null,
-            Company: org is not null ? Components(org).FirstOrDefault(c => c.Length > 0) : null,
-            Notes: First("NOTE"),
+            Emails: addresses.OrderByDescending(e => e.Preferred).Select(e => e.Value).ToList(),
+            Tel: First("TEL") is { } tel ? StripScheme(tel, "tel:") : null,
+            Org: org is not null ? Components(org).FirstOrDefault(c => c.Length > 0) : null,
+            Note: First("NOTE"),
             Uid: First("UID"),
             Raw: raw);
 

@@ -78,17 +78,17 @@ public static class MoreSpaceRule
             $"Sent from {productName} {version}.\n");
 
         return new Draft(
-            From: account.Id,
+            AccountId: account.Id,
             To: supportEmail,
             Cc: "",
             Bcc: "",
             Subject: "More mailbox space for " + account.EmailAddress,
-            Text: body.ToString(),
-            Html: false,
+            Body: body.ToString(),
+            IsHtml: false,
             Attachments: [],
             InReplyTo: null,
-            Refs: null,
-            Identity: null);
+            References: null,
+            From: null);
     }
 
     /// <summary>", 200,000 messages" where the server limits that too,

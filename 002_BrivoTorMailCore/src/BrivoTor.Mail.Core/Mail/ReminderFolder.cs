@@ -12,13 +12,13 @@ public static class ReminderFolder
     public static MailFolder Of(string accountId, int pending, int due) => new(
         Id: Id,
         AccountId: accountId,
-        FullName: "\x01" + "Reminders",
-        DisplayName: "Reminders",
-        Delimiter: null,
+        Path: "\x01" + "Reminders",
+        Name: "Reminders",
+        ParentPath: null,
         Role: FolderRole.Reminders,
-        Unseen: due,
-        AllowsNewKeywords: true,
-        TotalMessages: pending);
+        UnreadCount: due,
+        Selectable: true,
+        MessageCount: pending);
 
     public static bool IsAll(MailFolder? folder) => folder?.Id == AllId;
 
@@ -28,11 +28,11 @@ public static class ReminderFolder
     public static MailFolder All { get; } = new(
         Id: AllId,
         AccountId: "",
-        FullName: "\x01" + "All reminders",
-        DisplayName: "All reminders",
-        Delimiter: null,
+        Path: "\x01" + "All reminders",
+        Name: "All reminders",
+        ParentPath: null,
         Role: FolderRole.Reminders,
-        Unseen: 0,
-        AllowsNewKeywords: true,
-        TotalMessages: 0);
+        UnreadCount: 0,
+        Selectable: true,
+        MessageCount: 0);
 }

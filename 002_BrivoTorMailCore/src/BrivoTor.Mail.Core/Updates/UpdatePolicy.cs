@@ -21,7 +21,7 @@ public static class UpdatePolicy
     public static readonly TimeSpan RetryInterval = TimeSpan.FromMinutes(15);
 
     // Whether the background timer runs at all. Manual never checks on its own.
-    public static bool ChecksOnATimer(UpdateModes mode) => mode != UpdateModes.Manual;
+    public static bool ChecksOnATimer(UpdateModes mode) => mode != UpdateModes.ManualOnly;
 
     // When the next check should happen. Anything but a completed check comes back in
     // minutes rather than at the next scheduled check.
@@ -31,14 +31,14 @@ public static class UpdatePolicy
     // Whether a check is allowed to *take* the update rather than only learn of it.
     // Manual only downloads when the person asked for the check.
     public static bool ShouldDownload(UpdateModes mode, bool userInitiated) =>
-        mode != UpdateModes.Manual || userInitiated;
+        mode != UpdateModes.ManualOnly || userInitiated;
 
     // Whether a downloaded update is applied when the program closes. Only Automatic — the
     // mode that already takes updates unasked.
-    public static bool AppliesOnExit(UpdateModes mode) => mode == UpdateModes.Automatic;
+    public static bool AppliesOnExit(UpdateModes mode) => mode == UpdateModes.AutoInstall;
 
     // Whether a downloaded update is applied when the program starts. Only Automatic.
-    public static bool AppliesAtStartup(UpdateModes mode) => mode == UpdateModes.Automatic;
+    public static bool AppliesAtStartup(UpdateModes mode) => mode == UpdateModes.AutoInstall;
 
     // True when the version tried at the last start is the one still pending.
     public static bool StartupInstallFailedBefore(string? triedAtLastStart, string pendingVersion) =>

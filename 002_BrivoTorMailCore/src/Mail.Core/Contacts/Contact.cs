@@ -18,22 +18,22 @@ public sealed record Contact
 
     public string Name { get; init; } = "";
     /// <summary>The addresses, primary first.</summary>
-    public IReadOnlyList<string> Addresses { get; init; } = [];
+    public IReadOnlyList<string> Addresses { get; set; } = [];
     public string Phone { get; init; } = "";
     public string Company { get; init; } = "";
     public string Notes { get; init; } = "";
 
     /// <summary>Where the contact came from.</summary>
-    public string Source { get; init; } = "";
+    public string Source { get; set; } = "";
 
     /// <summary>
     /// The key under which an import matched this contact before, so importing again updates that contact rather
     /// than adding another. Null for a contact made here.
     /// </summary>
-    public string? SourceKey { get; init; }
+    public string? SourceKey { get; set; }
 
     /// <summary>The contact's card text as imported; null for a contact made here.</summary>
-    public string? VCard { get; init; }
+    public string? VCard { get; set; }
 
     /// <summary>What to call the contact: the name, then the address, then the organisation.</summary>
     public string DisplayName =>
