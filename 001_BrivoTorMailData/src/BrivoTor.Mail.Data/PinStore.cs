@@ -16,7 +16,7 @@ public sealed class PinStore : global::BrivoTor.Mail.Core.Mail.IPinStore
 		// through the shared database. Our own writes raise Changed directly, hence the origin filter.
 		db.Changed += change =>
 		{
-			if (change.Origin == ChangeOrigin.Remote && change.Kinds.HasFlag(UserDataKinds.Mail)) Changed?.Invoke();
+			if (change.Origin == ChangeOrigin.Sync && change.Kinds.HasFlag(UserDataKinds.Pins)) Changed?.Invoke();
 		};
 	}
 
@@ -52,7 +52,7 @@ public sealed class PinStore : global::BrivoTor.Mail.Core.Mail.IPinStore
 				deleted = !pinned, // the tombstone keeps the pin from resurfacing when a not-yet-synced pull re-sends it
 			});
 		Changed?.Invoke();
-		_db.NotifyChanged(UserDataKinds.Mail);
+		_db.NotifyChanged(UserDataKinds.Pins);
 	}
 
 	public void RemoveAccount(string accountId)
@@ -60,6 +60,6 @@ public sealed class PinStore : global::BrivoTor.Mail.Core.Mail.IPinStore
 		using var c = _db.Open();
 		c.Execute("DELETE FROM pins WHERE account_id = @accountId", new { accountId });
 		Changed?.Invoke();
-		_db.NotifyChanged(UserDataKinds.Mail);
+		_db.NotifyChanged(UserDataKinds.Pins);
 	}
 }

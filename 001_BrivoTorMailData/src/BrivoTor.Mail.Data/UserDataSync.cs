@@ -58,7 +58,7 @@ public sealed class UserDataSync(UserDatabase db) : IUserDataSync
         {
             Upsert(connection, tx, "settings", "(key, scope)", "key, scope, json", "@Key, '', @Json", "json = excluded.json",
                 new { Key = SettingKeys.Appearance.Name, Json = JsonSerializer.Serialize(appearance.Value, SettingsStore.Json) }, appearance.Meta);
-            changed |= UserDataKinds.Settings;
+            changed |= UserDataKinds.Appearance;
             observed.Add(appearance.Meta.Updated);
         }
 
@@ -84,14 +84,14 @@ public sealed class UserDataSync(UserDatabase db) : IUserDataSync
         {
             Upsert(connection, tx, "remote_content", "(account_id, message_key)", "account_id, message_key", "@Account, @MessageKey", "",
                 new { remote.Account, remote.MessageKey }, remote.Meta);
-            changed |= UserDataKinds.RemoteContent;
+            changed |= UserDataKinds.RemoteContentAllowlist;
             observed.Add(remote.Meta.Updated);
         }
         foreach (var sender in toApply.RemoteContentSenders.Where(r => accounts.Contains(r.Account)))
         {
             Upsert(connection, tx, "remote_content_senders", "(account_id, address)", "account_id, address", "@Account, @Address", "",
                 new { sender.Account, sender.Address }, sender.Meta);
-            changed |= UserDataKinds.RemoteContent;
+            changed |= UserDataKinds.RemoteContentAllowlist;
             observed.Add(sender.Meta.Updated);
         }
 

@@ -36,9 +36,9 @@ public sealed class AccountDiscovery : IAccountDiscovery
         Timeout = TimeSpan.FromSeconds(3), Retries = 1, UseCache = false
     });
 
-    readonly ProviderDefaults provider;
+    readonly ProviderDefaults? provider;
 
-    public AccountDiscovery(ProviderDefaults provider) => this.provider = provider;
+    public AccountDiscovery(ProviderDefaults? provider) => this.provider = provider;
 
     public async Task<DiscoveryResult> LookUpAsync(string email, IProgress<string> progress,
         CancellationToken ct)
@@ -97,9 +97,9 @@ public sealed class AccountDiscovery : IAccountDiscovery
         await Task.WhenAll(imapSecure, imap, submissionSecure, submission, mx);
 
         ServerCandidate? suggestion = null;
-        var imapServer = Endpoint(await imapSecure, TransportSecurity.SslTls)
+        var imapServer = Endpoint(await imapSecure, TransportSecurity.SslOnConnect)
             ?? Endpoint(await imap, TransportSecurity.StartTls);
-        var smtpServer = Endpoint(await submissionSecure, TransportSecurity.SslTls)
+        var smtpServer = Endpoint(await submissionSecure, TransportSecurity.SslOnConnect)
             ?? Endpoint(await submission, TransportSecurity.StartTls);
 
         // Both rather than one, and taken as the answer only where both hosts are accepted as
@@ -167,8 +167,8 @@ public sealed class AccountDiscovery : IAccountDiscovery
         if (imap == null && smtp == null) return DiscoveryResult.Nothing;
         var answering = imap ?? smtp!;
         return new DiscoveryResult(null, null, new ServerCandidate(
-            imap ?? new ServerEndpoint(answering.Host, 993, TransportSecurity.SslTls),
-            smtp ?? new ServerEndpoint(answering.Host, 465, TransportSecurity.SslTls),
+            imap ?? new ServerEndpoint(answering.Host, 993, TransportSecurity.SslOnConnect),
+            smtp ?? new ServerEndpoint(answering.Host, 465, TransportSecurity.SslOnConnect),
             email, DiscoverySource.Guessed));
     }
 
@@ -281,7 +281,7 @@ public sealed class AccountDiscovery : IAccountDiscovery
         step.CancelAfter(StepTimeout);
         try
         {
-            var secure = server.Security == TransportSecurity.SslTls
+            var secure = server.Security == TransportSecurity.SslOnConnect
                 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls;
             // Each probed host's certificate is judged against that host's own name.
             client.ServerCertificateValidationCallback = MailConnection.Validation(server.Host);

@@ -4,6 +4,7 @@ using MailKit.Search;
 using BrivoTor.Mail.Core.Mail;
 using BrivoTor.Mail.Core.Sync;
 using MimeKit;
+using MessageFlags = BrivoTor.Mail.Core.Mail.MessageFlags;
 
 namespace BrivoTor.Mail.Imap;
 
@@ -107,7 +108,7 @@ internal sealed class FolderSynchronizer
 
         // A folder is its naming along with its contents: when either changed,
         // nothing the cache holds can be matched to the server by number.
-        if (renamed || _cache.IsStale(folderId, folder))
+        if (renamed || _cache.IsStale(folderId, folder.UidValidity))
         {
             report?.Invoke(renamed
                 ? $"{folder.Name}: the server's path for this folder changed "
@@ -118,7 +119,7 @@ internal sealed class FolderSynchronizer
             // survive the reset below, or the next sync would fetch it into
             // the rebuilt folder.
             _unfinished.Remove(folderId);
-            _cache.ResetFolder(folderId);
+            _cache.ClearFolder(folderId);
             _cache.SetProviderPath(folderId, folder.FullName);
             previous = null;
         }
@@ -151,7 +152,7 @@ internal sealed class FolderSynchronizer
 
             _cache.RemoveMissing(folderId, [.. uids.Select(u => u.Id)]);
 
-            await _cache.UpdatePreviewsAsync(folderId, folder);
+            await UpdatePreviewsAsync(folderId, folder, ct);
 
             var cachedNow = _cache.GetFlags(folderId);
             var pending = _cache.GetPendingUids(folderId);
@@ -162,12 +163,10 @@ internal sealed class FolderSynchronizer
                 .OrderDescending()];  // newest first — the part people look at first
         }
 
-        _cache.BeginSyncTotals(folderId, remaining.Count);
-
         if (!await FetchNewAsync(folder, folderId, folder.Name,
             new Unfinished(
-                new FolderSyncState(folder.UidValidity, folder.UidNext?.Id, folder.HighestModSeq),
-                remaining, folder is not ImapFolder { IsMetaFolder: true }),
+                new FolderSyncState(folder.UidValidity, folder.UidNext?.Id, folder.HighestModSeq, folder.Count),
+                remaining, (folder.Attributes & (FolderAttributes.All | FolderAttributes.Flagged)) == 0),
             onProgress, onArrived, report, shouldPause, ct))
             return false;
 
@@ -326,6 +325,17 @@ internal sealed class FolderSynchronizer
     /// <summary>MessageSummary → the core shape: strings, flags and the
     /// nullability folded in one place, so no layer above ever touches a
     /// MailKit type.</summary>
+    /// <summary>Fills in the previews the cache lacks, where the server offers them.</summary>
+    private async Task UpdatePreviewsAsync(long folderId, IMailFolder folder, CancellationToken ct)
+    {
+        if (!ServerPreviews) return;
+        List<UniqueId> missing = [.. _cache.UidsWithoutPreview(folderId).Select(uid => new UniqueId(folder.UidValidity, uid))];
+        if (missing.Count == 0) return;
+        IList<IMessageSummary> fetched = await folder.FetchAsync(missing, MessageSummaryItems.UniqueId | MessageSummaryItems.PreviewText, ct);
+        _cache.SetPreviews(folderId, fetched.Where(s => s.PreviewText is not null)
+            .ToDictionary(s => s.UniqueId.Id, s => Previews.From(s.PreviewText)));
+    }
+
     static NewMessage ToNewMessage(IMessageSummary s)
     {
         Envelope e = s.Envelope ?? new Envelope();
@@ -337,8 +347,8 @@ internal sealed class FolderSynchronizer
             Subject: e.Subject ?? "",
             FromName: from?.Name,     // null = not listed, the view falls back
             FromAddress: from?.Address,  // null = unknown, same fallback
-            To: string.Join(", ", e.To.Mailboxes.Select(DisplayName)),
-            When: ArrivalDate(s.InternalDate, e.Date),
+            ToDisplay: string.Join(", ", e.To.Mailboxes.Select(DisplayName)),
+            Date: ArrivalDate(s.InternalDate, e.Date),
             Size: (long)(s.Size ?? 0),
             Flags: ToFlags(s.Flags),
             HasAttachments: AttachmentRule.HasAny(s.Body),

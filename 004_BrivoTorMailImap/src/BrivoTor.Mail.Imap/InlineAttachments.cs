@@ -66,7 +66,7 @@ internal static partial class InlineAttachments
       return;
     }
 
-    Text.Content = new MimeContent(new MemoryStream(Encoding.Latin1.GetBytes(prose)), ContentEncoding.Default);
+    Text.Content = new MimeKit.MimeContent(new MemoryStream(Encoding.Latin1.GetBytes(prose)), ContentEncoding.Default);
 
     // Without a container, the text becomes the first part of a new mixed one.
     if (Container == null)
@@ -161,7 +161,7 @@ internal static partial class InlineAttachments
       string name = Path.GetFileName(begin.Groups[1].Value.Trim().Replace('\\', '/'));
       MimePart part = new(MimeTypes.GetMimeType(name))
       {
-        Content = new MimeContent(new MemoryStream(data)),
+        Content = new MimeKit.MimeContent(new MemoryStream(data)),
         ContentDisposition = new ContentDisposition(ContentDisposition.Attachment)
       };
       if (name.Length > 0)

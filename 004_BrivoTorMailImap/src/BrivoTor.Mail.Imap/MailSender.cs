@@ -7,6 +7,8 @@ using MailKit;
 using MailKit.Net.Imap;
 using MimeKit;
 using MailKit.Net.Smtp;
+using MessageFlags = MailKit.MessageFlags;
+using MessageSummary = BrivoTor.Mail.Core.Mail.MessageSummary;
 
 namespace BrivoTor.Mail.Imap;
 
@@ -39,10 +41,10 @@ public sealed class MailSender : IMailSender
     }
 
     // `keepRecord: false` never files a copy in Sent.
-    public void Send(Draft draft, BrivoTor.Mail.Core.Mail.DraftSource replaces, MessageSummary answers, bool keepRecord = true)
+    public void Send(Draft draft, BrivoTor.Mail.Core.Mail.DraftSource replaces, MessageSummary? answers = null, bool keepRecord = true)
     {
         var account = _sessions.Account(draft.AccountId);
-        var message = MimeBuilder.Build(account, draft, encrypt: true);
+        var message = MimeBuilder.Build(account, draft, strict: true);
 
         if (!message.To.Mailboxes.Any() && !message.Cc.Mailboxes.Any() && !message.Bcc.Mailboxes.Any())
             throw new BrivoTor.Mail.Core.Mail.MailException("Add at least one recipient.");
@@ -51,7 +53,7 @@ public sealed class MailSender : IMailSender
         // after a restart still keeps no record.
         if (!keepRecord) message.Headers.Add(NoRecordHeader, "1");
 
-        Keep(account, LocalMailKind.SentOffline, message, replaces,
+        Keep(account, LocalMailKind.Outbox, message, replaces,
              answers is null ? null : (answers.FolderId, answers.Uid));
     }
 
@@ -137,7 +139,7 @@ public sealed class MailSender : IMailSender
         BrivoTor.Mail.Core.Mail.DraftSource replaces)
     {
         var account = _sessions.Account(draft.AccountId);
-        return KeepLocally(account, MimeBuilder.Build(account, draft, encrypt: false), replaces);
+        return KeepLocally(account, MimeBuilder.Build(account, draft, strict: false), replaces);
     }
 
     /// <summary>The recipients an outgoing message names, as they go into the name record.</summary>
@@ -156,7 +158,7 @@ public sealed class MailSender : IMailSender
         var account = _sessions.Account(draft.AccountId);
 
         // The message is the one thing every outcome below needs, so it is built once up front.
-        var message = MimeBuilder.Build(account, draft, encrypt: false);
+        var message = MimeBuilder.Build(account, draft, strict: false);
 
         // No point attempting a network operation when the account is known to have no route at all:
         // keep the message locally straight away instead.
@@ -222,8 +224,8 @@ public sealed class MailSender : IMailSender
             Previews.From(message.TextBody ?? ""),
             message.Attachments.Any(),
             replaces.ServerPart,
-            ReplyingToId: answers?.FolderId,
-            ReplyingToUid: answers?.Uid));
+            AnswersFolderId: answers?.FolderId,
+            AnswersUid: answers?.Uid));
     }
 
     private async Task FileSentAsync(string accountId, MimeMessage message, CancellationToken ct)

@@ -1,7 +1,10 @@
-using BrivoTor.Mail.Core.Extensions;
 using BrivoTor.Mail.Core.Mail;
 using BrivoTor.Mail.Core.Sync;
 using MailKit;
+using MailKit.Net.Imap;
+using MailFolder = BrivoTor.Mail.Core.Mail.MailFolder;
+using MessageSummary = BrivoTor.Mail.Core.Mail.MessageSummary;
+using MessageFlags = MailKit.MessageFlags;
 
 namespace BrivoTor.Mail.Imap;
 

@@ -1,8 +1,9 @@
 using BrivoTor.Mail.Core.Accounts;
-using BrivoTor.Mail.Core.Extensions;
 using BrivoTor.Mail.Core.Mail;
 using BrivoTor.Mail.Core.Sync;
 using MailKit;
+using MessageSummary = BrivoTor.Mail.Core.Mail.MessageSummary;
+using MailFolder = BrivoTor.Mail.Core.Mail.MailFolder;
 
 namespace BrivoTor.Mail.Imap;
 

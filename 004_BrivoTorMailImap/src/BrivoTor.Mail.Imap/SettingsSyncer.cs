@@ -4,6 +4,7 @@ using BrivoTor.Mail.Core.SettingsSync;
 using MailKit;
 using MailKit.Net.Imap;
 using MimeKit;
+using MessageFlags = MailKit.MessageFlags;
 
 namespace BrivoTor.Mail.Imap;
 
@@ -39,7 +40,7 @@ public sealed class SettingsSyncer : IDisposable
     private readonly IAccountStore _accounts;
     private readonly IReachability _reachability;
     private readonly TimeProvider _clock;
-    private readonly string _providerDomain;
+    private readonly string? _providerDomain;
     private readonly string _machine;
     private readonly string _productName;
 
@@ -66,7 +67,7 @@ public sealed class SettingsSyncer : IDisposable
 
     public SettingsSyncer(
         ImapSessions sessions, IUserDataSync data, IUserDataChanges changes, IAccountStore accounts,
-        IReachability reachability, TimeProvider clock, string providerDomain, string machine, string productName)
+        IReachability reachability, TimeProvider clock, string? providerDomain, string machine, string productName)
     {
         _sessions = sessions;
         _data = data;
@@ -130,7 +131,7 @@ public sealed class SettingsSyncer : IDisposable
     /// check. Throws when the account can't be reached; other failures are reported through
     /// <see cref="StatusChanged"/>.
     /// </summary>
-    public async Task SyncNowAsync(CancellationToken ct)
+    public async Task SyncNowAsync(CancellationToken ct = default)
     {
         var id = _accountId;
         if (id is null) return;
@@ -183,8 +184,8 @@ public sealed class SettingsSyncer : IDisposable
     /// <summary>Schedules a delayed write when this machine's settings change.</summary>
     private void OnDataChanged(UserDataChange change)
     {
-        if (change.Origin != ChangeOrigin.External ||
-            (change.Kinds & UserDataKinds.Settings) == 0)
+        if (change.Origin != ChangeOrigin.Local ||
+            change.Kinds == UserDataKinds.None)
             return;
 
         lock (_lock)

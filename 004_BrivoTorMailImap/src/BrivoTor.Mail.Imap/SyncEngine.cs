@@ -37,8 +37,8 @@ public sealed class SyncEngine : ISyncEngine, IAsyncDisposable
 
     public event Action? FoldersChanged;
     public event Action<long>? MessagesChanged;
-    public event Action<string, AccountProblem>? AccountStatusChanged;
-    public event Action<string, string>? ActivityChanged;
+    public event Action<string, AccountProblem?>? AccountStatusChanged;
+    public event Action<string, string?>? ActivityChanged;
     public event Action<string, MailboxQuota?>? QuotaChanged;
     public event Action<string, IReadOnlyList<NewMessage>>? InboxMailArrived;
     public event Action<ChangeOutcome>? ChangeFinished;
@@ -67,10 +67,10 @@ public sealed class SyncEngine : ISyncEngine, IAsyncDisposable
             FoldersChanged: () => FoldersChanged?.Invoke(),
             MessagesChanged: id => MessagesChanged?.Invoke(id),
             StatusChanged: (id, problem) => AccountStatusChanged?.Invoke(id, problem),
-            ActivityChanged: (id, activity) => ActivityChanged?.Invoke(id, activity),
-            ReachabilityChanged: (id, problem) => _reachability.Report(id, problem),
-            QuotaChanged: (id, quota) => QuotaChanged?.Invoke(id, quota),
-            MailArrived: (id, ids) => InboxMailArrived?.Invoke(id, ids),
+            Activity: (id, activity) => ActivityChanged?.Invoke(id, activity),
+            Reachable: (id, problem) => _reachability.Report(id, problem),
+            Quota: (id, quota) => QuotaChanged?.Invoke(id, quota),
+            NewMail: (id, ids) => InboxMailArrived?.Invoke(id, ids),
             ChangeFinished: outcome => ChangeFinished?.Invoke(outcome));
 
         _stop.Dispose();

@@ -129,7 +129,7 @@ internal sealed class AccountSyncer
             try
             {
                 Doing("Connecting…");
-                var password = _credentials.GetPassword(_account.Id, CredentialKind.Password)
+                var password = _credentials.GetPassword(_account.Id, CredentialKind.Imap)
                     ?? throw new InvalidOperationException("No password is saved for this account.");
                 using var client = await MailConnection.ConnectAsync(new ImapClient(), _account.Imap, _account.Username, password, ct);
                 _callbacks.StatusChanged(_account.Id, null);
@@ -640,7 +640,7 @@ internal sealed class AccountSyncer
         if (f.Attributes.HasFlag(FolderAttributes.Archive)) return FolderRole.Archive;
         if (f.Attributes.HasFlag(FolderAttributes.Junk)) return FolderRole.Junk;
         if (f.Attributes.HasFlag(FolderAttributes.Trash)) return FolderRole.Trash;
-        if (f.Attributes.HasFlag(FolderAttributes.All)) return FolderRole.All;
+        if (f.Attributes.HasFlag(FolderAttributes.All)) return FolderRole.AllMail;
         return null;
     }
 

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Dapper;
-using BrivoTor.Mail.Core.DataAccess.User;
 using BrivoTor.Mail.Core.SettingsSync;
 using Microsoft.Data.Sqlite;
 

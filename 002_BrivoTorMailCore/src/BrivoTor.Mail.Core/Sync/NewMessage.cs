@@ -9,14 +9,14 @@ namespace BrivoTor.Mail.Core.Sync;
 /// </summary>
 public sealed record NewMessage(
     uint Uid,
-    string MessageId,
+    string? MessageId,
     string Subject,
-    string FromName,
-    string FromAddress,
+    string? FromName,
+    string? FromAddress,
     string ToDisplay,
     DateTimeOffset Date,
     long Size,
     MessageFlags Flags,
     bool HasAttachments,
-    string Preview,
+    string? Preview,
     MessageCategory? Category = null);

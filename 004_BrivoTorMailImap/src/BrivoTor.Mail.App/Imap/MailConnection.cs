@@ -21,7 +21,7 @@ internal static class MailConnection
     {
         try
         {
-            var socketOptions = server.Security == TransportSecurity.Implicit
+            var socketOptions = server.Security == TransportSecurity.SslOnConnect
                 ? SecureSocketOptions.SslOnConnect
                 : SecureSocketOptions.StartTls;
 
@@ -129,7 +129,7 @@ internal static class MailConnection
     {
         var lines = new List<string>
         {
-            $"Server: {server.Host}:{server.Port}, {(server.Security == TransportSecurity.Implicit ? "SSL/TLS" : "STARTTLS")}",
+            $"Server: {server.Host}:{server.Port}, {(server.Security == TransportSecurity.SslOnConnect ? "SSL/TLS" : "STARTTLS")}",
             $"At: {at.LocalDateTime:yyyy-MM-dd HH:mm:ss}",
         };
 

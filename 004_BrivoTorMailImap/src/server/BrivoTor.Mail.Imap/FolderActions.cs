@@ -3,6 +3,7 @@ using MailKit.Net.Imap;
 
 using BrivoTor.Mail.Core.Mail;
 using BrivoTor.Mail.Core.Sync;
+using MailFolder = BrivoTor.Mail.Core.Mail.MailFolder;
 
 namespace BrivoTor.Mail.Imap;
 

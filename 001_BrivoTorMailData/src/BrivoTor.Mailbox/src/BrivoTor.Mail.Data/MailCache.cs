@@ -267,6 +267,46 @@ public sealed class MailCache : IMailCache, ISyncCache, IKnownSenders
         transaction.Commit();
     }
 
+    public string? ProviderPathOf(long folderId)
+    {
+        using var connection = db.Open();
+        return connection.QuerySingleOrDefault<string?>("SELECT provider_path FROM folders WHERE id = @folderId", new { folderId });
+    }
+
+    public void SetProviderPath(long folderId, string path)
+    {
+        using var connection = db.Open();
+        connection.Execute("UPDATE folders SET provider_path = @path WHERE id = @folderId", new { folderId, path });
+    }
+
+    public bool IsStale(long folderId, uint uidValidity)
+    {
+        using var connection = db.Open();
+        var cached = connection.QuerySingleOrDefault<long?>("SELECT uidvalidity FROM folders WHERE id = @folderId", new { folderId });
+        return cached is { } held && held != uidValidity;
+    }
+
+    /// <summary>Drops the mirrored messages whose uids the server no longer lists.</summary>
+    public void RemoveMissing(long folderId, IReadOnlyCollection<uint> onServer)
+    {
+        var gone = GetFlags(folderId).Keys.Except(onServer).ToList();
+        if (gone.Count > 0) RemoveMessages(folderId, gone);
+    }
+
+    public IReadOnlyList<uint> UidsWithoutPreview(long folderId)
+    {
+        using var connection = db.Open();
+        return [.. connection.Query<long>("SELECT uid FROM messages WHERE folder_id = @folderId AND preview IS NULL ORDER BY uid DESC", new { folderId }).Select(uid => (uint)uid)];
+    }
+
+    public void SetPreviews(long folderId, IReadOnlyDictionary<uint, string> byUid)
+    {
+        using var connection = db.Open();
+        var ids = connection.Query<(long Id, long Uid)>("SELECT id, uid FROM messages WHERE folder_id = @folderId AND uid IN @uids",
+            new { folderId, uids = byUid.Keys.Select(u => (long)u).ToList() }).ToDictionary(r => (uint)r.Uid, r => r.Id);
+        SetPreviews(ids.ToDictionary(kv => kv.Value, kv => byUid[kv.Key]));
+    }
+
     public IReadOnlyDictionary<uint, MessageFlags> GetFlags(long folderId)
     {
         using var connection = db.Open();

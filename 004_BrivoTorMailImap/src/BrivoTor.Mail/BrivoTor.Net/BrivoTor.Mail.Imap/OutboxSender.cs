@@ -78,7 +78,7 @@ public sealed class OutboxSender : IOutboxSender, IDisposable
     /// went out, is tried every time.
     /// </summary>
     internal static bool TriedNow(LocalMailKind kind, string? lastError, bool refusedToo) =>
-        refusedToo || lastError == null || kind == LocalMailKind.Filing;
+        refusedToo || lastError == null || kind == LocalMailKind.Sent;
 
     private async Task FlushAsync(bool refusedToo, string? only = null, bool wait = false, CancellationToken ct = default)
     {
@@ -86,9 +86,9 @@ public sealed class OutboxSender : IOutboxSender, IDisposable
         else if (!await _running.WaitAsync(0, ct)) return;
         try
         {
-            var batch = _localMail.List(LocalMailKind.Send)
+            var batch = _localMail.List(LocalMailKind.Outbox)
                 .Concat(_localMail.List(LocalMailKind.Draft))
-                .Concat(_localMail.List(LocalMailKind.Filing))
+                .Concat(_localMail.List(LocalMailKind.Sent))
                 .Where(r => (only == null || r.AccountId == only) && TriedNow(r.Kind, r.LastError, refusedToo))
                 .OrderBy(r => r.Created)
                 .ToList();
@@ -112,9 +112,9 @@ public sealed class OutboxSender : IOutboxSender, IDisposable
     {
         // Counted when the run starts: a row may leave the list mid-run, and the pane then shows the last count
         // until the run's own end clears it.
-        var unsent = rows.Count(r => r.Kind == LocalMailKind.Send);
+        var unsent = rows.Count(r => r.Kind == LocalMailKind.Outbox);
         var drafts = rows.Count(r => r.Kind == LocalMailKind.Draft);
-        var filing = rows.Count(r => r.Kind == LocalMailKind.Filing);
+        var filing = rows.Count(r => r.Kind == LocalMailKind.Sent);
         ActivityChanged?.Invoke(accountId, string.Join(", ", new[]
         {
             unsent > 0 ? $"Sending {unsent} {(unsent == 1 ? "message" : "messages")}…" : null,
@@ -142,7 +142,7 @@ public sealed class OutboxSender : IOutboxSender, IDisposable
 
                     switch (row.Kind)
                     {
-                        case LocalMailKind.Send:
+                        case LocalMailKind.Outbox:
                             await _sender.SmtpSendBuiltAsync(_sessions.Account(accountId), message, ct);
                             var answersTo = row is { AnswersFolderId: { } f, AnswersUid: { } u } ? (f, u) : ((long, uint)?)null;
                             // No record to keep and no server draft to replace: the row is done once SMTP has it.
@@ -160,7 +160,7 @@ public sealed class OutboxSender : IOutboxSender, IDisposable
                         case LocalMailKind.Draft:
                             await _sender.AppendDraftAsync(accountId, message, replaces, ct);
                             break;
-                        case LocalMailKind.Filing:
+                        case LocalMailKind.Sent:
                             await _sender.FileAfterSendAsync(accountId, message, replaces, keepRecord, ct);
                             break;
                     }
@@ -176,7 +176,7 @@ public sealed class OutboxSender : IOutboxSender, IDisposable
                 catch (MailException ex)
                 {
                     _localMail.RecordFailure(row.Id, ex.Message);
-                    if (row.Kind == LocalMailKind.Send && !accepted)
+                    if (row.Kind == LocalMailKind.Outbox && !accepted)
                         Refused?.Invoke(row.Subject, ex.Message);
                 }
             }

@@ -1,6 +1,7 @@
 using BrivoTor.Mail.Core.Mail;
 using MailKit.Search;
 using BrivoTor.Mail.Core;
+using SearchTerm = BrivoTor.Mail.Core.Mail.SearchTerm;
 
 namespace BrivoTor.Mail.Imap;
 

@@ -54,7 +54,7 @@ public sealed class ImapSessions : IAsyncDisposable
                     }
                 }
 
-                var password = credentials.GetPassword(account.Id, CredentialKind.ImapPassword)
+                var password = credentials.GetPassword(account.Id, CredentialKind.Imap)
                     ?? throw new MailException("No password is saved for this account.", null);
                 return await MailConnection.ConnectAsync(
                     new ImapClient(), account.Imap, account.Username, password, ct);
