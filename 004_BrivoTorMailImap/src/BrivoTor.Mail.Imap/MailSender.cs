@@ -75,7 +75,7 @@ public sealed class MailSender : IMailSender
         try
         {
             smtp = await MailConnection.ConnectAsync(new SmtpClient(), account.Smtp,
-                account.SmtpUsername, secret, ct);
+                account.SmtpLogin, secret, ct);
 
             await smtp.SendAsync(message, ct);
         }

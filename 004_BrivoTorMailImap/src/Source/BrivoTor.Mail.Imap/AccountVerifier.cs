@@ -27,7 +27,7 @@ public sealed class AccountVerifier : IAccountVerifier
 
     try
     {
-      using var smtp = await MailConnection.ConnectAsync(new SmtpClient(), account.Smtp, account.SmtpUsername, smtpPassword ?? password, ct);
+      using var smtp = await MailConnection.ConnectAsync(new SmtpClient(), account.Smtp, account.SmtpLogin, smtpPassword ?? password, ct);
       await smtp.DisconnectAsync(true, ct);
     }
     catch (Exception ex) when (ex is not OperationCanceledException)
