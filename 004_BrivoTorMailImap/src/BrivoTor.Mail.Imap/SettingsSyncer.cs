@@ -304,6 +304,8 @@ public sealed class SettingsSyncer : IDisposable
         ImapClient client, bool force, CancellationToken ct)
     {
         var folder = await FolderAsync(client, ct);
+        // A pooled connection may still have it selected from the last check, and STATUS then answers that stale view.
+        if (folder.IsOpen) await folder.CloseAsync(expunge: false, ct);
         await folder.StatusAsync(FolderStatus, ct);
 
         var status = (folder.UidValidity, folder.UidNext?.Id, folder.Count);
