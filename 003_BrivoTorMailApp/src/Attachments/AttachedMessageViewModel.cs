@@ -50,10 +50,10 @@ public sealed partial class AttachedMessageViewModel : ObservableObject
     private void LoadRemoteContent() => AllowRemoteContent = true;
 
     [RelayCommand]
-    private void ViewHeaders() => _headers().Show(Content.Subject, RawHeaders.Of(_message.Mime));
+    private void ViewHeaders() => _headers().Show(Content.Subject, RawHeaders.Of(_message.Mime), source: false);
 
     [RelayCommand]
-    private void ViewSource() => _headers().Show(Content.Subject, RawHeaders.Text(_message.Mime), plain: true);
+    private void ViewSource() => _headers().Show(Content.Subject, RawHeaders.Text(_message.Mime), source: true);
 
     private static string Line(IReadOnlyList<EmailAddress> addresses)
         => string.Join("; ", addresses.Select(a => a.Display));

@@ -19,7 +19,7 @@ public sealed partial class AppearanceState : ObservableObject
         Settings = store.Load<AppearanceSettings>(SettingKeys.Appearance);
         changes.Changed += change =>
         {
-            if (change.Origin == ChangeOrigin.Cloud && change.Kinds.HasFlag(UserDataKinds.Settings))
+            if (change.Origin == ChangeOrigin.Sync && change.Kinds.HasFlag(UserDataKinds.Appearance))
                 Application.Current.Dispatcher.BeginInvoke(Reload);
         };
     }

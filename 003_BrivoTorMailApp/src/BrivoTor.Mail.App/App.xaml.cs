@@ -322,12 +322,12 @@ public partial class App : Application
 
         switch (UserDatabase.Fit(userDbPath))
         {
-            case SchemaFit.TooNew:
+            case SchemaFit.Newer:
                 Log.Info("user.db was written by a newer version; not starting");
                 MessageBox.Show($"The settings on this PC were saved by a newer version of {Branding.ProductName}, which this one can't read.\n\nInstall the newest version of {Branding.ProductName} from {Branding.Website}.",
                     Branding.ProductName, MessageBoxButton.OK, MessageBoxImage.Error);
                 return (false, null);
-            case SchemaFit.TooOld:
+            case SchemaFit.Older:
                 var set = DatabaseBackups.SetAside(userDbPath, "old", TimeProvider.System);
                 Log.Info("user.db was from before 0.99; set aside as " + Path.GetFileName(set) + " and started afresh");
                 notice = $"Your settings on this PC were saved by a version of {Branding.ProductName} too old to carry over, so it has started afresh. Set up your email account again; your mail is still on the server, but mail that was waiting to be sent or saved is not carried over. The old settings file is kept in the data folder (Help › About).";
@@ -347,7 +347,7 @@ public partial class App : Application
 
         try
         {
-            if (CacheDatabase.Fit(path) != SchemaFit.Current)
+            if (CacheDatabase.Fit(path) != SchemaFit.Usable)
                 DeleteCache(path, "wasn't this version's"); // nothing in it that isn't on the server
             return new CacheDatabase(path);
         }

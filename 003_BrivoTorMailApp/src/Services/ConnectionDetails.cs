@@ -19,5 +19,5 @@ public sealed class ConnectionDetails(Func<HeadersWindow> windows)
     }
 
     public void Show(IEnumerable<(string Name, AccountProblem Problem)> problems) =>
-        windows().Show("Connection details", "For support: Copy all, and paste it into an email to " + Branding.SupportEmail + ".", Text(problems), editable: true);
+        windows().Show("Connection details", "For support: Copy all, and paste it into an email to " + Branding.SupportEmail + ".", Text(problems));
 }

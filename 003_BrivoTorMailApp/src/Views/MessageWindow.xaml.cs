@@ -45,7 +45,7 @@ public partial class MessageWindow : Window
     public void Show(MessageSummary message)
     {
         Show();
-        Tasks.LogFaults(vm.ShowAsync(message, clearSelection: true), "Showing the message failed");
+        Tasks.LogFaults(vm.ShowAsync(message, markRead: true), "Showing the message failed");
     }
 
     protected override void OnClosed(System.EventArgs e)

@@ -89,7 +89,7 @@ public sealed class AttachmentFiles
         if (image is not null)
         {
             new ImagePreviewWindow(attachment.FileName, image,
-                save: () => SaveAsAsync(source, attachment), open: () => OpenAsync(source, attachment)).Show();
+                saveAs: () => SaveAsAsync(source, attachment), open: () => OpenAsync(source, attachment)).Show();
             return;
         }
         // A type nothing here renders goes to the default program.

@@ -14,12 +14,12 @@ public static class Dialogs
     /// <summary>
     /// Shows the message box over the active window, or unowned when there is none.
     /// </summary>
-    public static MessageBoxResult Show(string text, string caption, MessageBoxButton buttons,
-                                        MessageBoxImage image, MessageBoxResult defaultResult = MessageBoxResult.None)
+    public static MessageBoxResult Show(string text, string caption, MessageBoxButton buttons = MessageBoxButton.OK,
+                                        MessageBoxImage icon = MessageBoxImage.None, MessageBoxResult defaultResult = MessageBoxResult.None)
     {
         var owner = ActiveWindow();
         return owner is null
-            ? MessageBox.Show(text, caption, buttons, image, defaultResult)
-            : MessageBox.Show(owner, text, caption, buttons, image, defaultResult);
+            ? MessageBox.Show(text, caption, buttons, icon, defaultResult)
+            : MessageBox.Show(owner, text, caption, buttons, icon, defaultResult);
     }
 }

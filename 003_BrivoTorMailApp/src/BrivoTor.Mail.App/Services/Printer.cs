@@ -35,8 +35,8 @@ public sealed class Printer
         {
             var content = shown ?? await _reader.ReadAsync(message, CancellationToken.None);
             var account = _mail.GetFolder(message.FolderId)?.AccountId;
-            var blocked = account is not null && RemoteContentRule.Allows(_view.Settings.AlwaysLoadPictures, _remoteContent, account, message, content);
-            _windows().Show(message, content with { Html = PrintLayout.Compose(content) }, blocked);
+            var allowed = account is not null && RemoteContentRule.Allows(_view.Settings.AlwaysLoadPictures, _remoteContent, account, message, content);
+            _windows().Show(message, content with { Html = PrintLayout.Compose(content) }, allowed);
         }
         catch (MailException exception)
         {

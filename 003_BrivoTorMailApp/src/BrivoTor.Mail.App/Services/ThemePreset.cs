@@ -53,12 +53,12 @@ public static class Presets
             "squirrelmail",
             s => s with
             {
-                Layout = ListLayout.ThreePane,
+                Layout = ListLayout.Columns,
                 ReadingPane = ReadingPanePosition.Bottom,
                 Density = Density.Compact,
                 PreviewLines = 0,
                 GroupBy = MessageGrouping.None,
-                Pinned = PinnedPlacement.Natural,
+                Pinned = PinnedPlacement.InPlace,
                 ConfirmHoverDelete = true,
                 Checkboxes = true,
                 ActionBar = true,
@@ -69,11 +69,11 @@ public static class Presets
                 Columns = WithWidths(s,
                 [
                     new ColumnSetting(MessageColumn.Date, 76),
-                    new ColumnSetting(MessageColumn.FromName, 200),
+                    new ColumnSetting(MessageColumn.Correspondent, 200),
                     new ColumnSetting(MessageColumn.Recipients, 150),
                     new ColumnSetting(MessageColumn.Subject, 400),
                     // Where it drew the attachment clip.
-                    new ColumnSetting(MessageColumn.Flags, 80),
+                    new ColumnSetting(MessageColumn.Status, 80),
                 ]),
             }),
 
@@ -83,12 +83,12 @@ public static class Presets
             "roundcube",
             s => s with
             {
-                Layout = ListLayout.SideBySide,
+                Layout = ListLayout.Stacked,
                 ReadingPane = ReadingPanePosition.Right,
-                Density = Density.Regular,
+                Density = Density.Normal,
                 PreviewLines = 0,
                 GroupBy = MessageGrouping.None,
-                 Pinned = PinnedPlacement.DivideTop,
+                 Pinned = PinnedPlacement.Top,
                 ConfirmHoverDelete = Defaults.ConfirmHoverDelete,
                 Checkboxes = Defaults.Checkboxes,
                 ActionBar = Defaults.ActionBar,
@@ -103,12 +103,12 @@ public static class Presets
             "gmail",
             s => s with
             {
-                Layout = ListLayout.ThreePane,
+                Layout = ListLayout.Columns,
                 ReadingPane = ReadingPanePosition.Bottom,
-                Density = Density.Regular,
+                Density = Density.Normal,
                 PreviewLines = 0,
                 GroupBy = MessageGrouping.None,
-                Pinned = PinnedPlacement.DivideTop,
+                Pinned = PinnedPlacement.Top,
                 ConfirmHoverDelete = Defaults.ConfirmHoverDelete,
                 Checkboxes = true,
                 ActionBar = true,
@@ -118,7 +118,7 @@ public static class Presets
                 Columns = WithWidths(s,
                 [
                     new ColumnSetting(MessageColumn.Date, 76),
-                    new ColumnSetting(MessageColumn.FromName, 200),
+                    new ColumnSetting(MessageColumn.Correspondent, 200),
                     new ColumnSetting(MessageColumn.Subject, 400),
                     new ColumnSetting(MessageColumn.Recipients, 150),
                 ]),

@@ -301,7 +301,7 @@ public sealed partial class UpdateService : ObservableObject
             : IsBusy ? StatusText
             : _error is not null ? $"Couldn't check for updates: {_error}"
             : ReadyVersion is not null
-                ? (Mode == UpdateMode.OnExit
+                ? (Mode == UpdateMode.AutoInstall
                     ? $"Version {ReadyVersion} is downloaded. It installs when you close {Branding.ProductName}, or sooner with Update now."
                     : $"Version {ReadyVersion} is downloaded and ready.")
             : _available is { } v ? $"Version {v} is available."

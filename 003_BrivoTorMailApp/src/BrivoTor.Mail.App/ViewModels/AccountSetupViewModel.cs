@@ -300,7 +300,7 @@ public sealed partial class AccountSetupViewModel : ObservableObject
             return;
         account = account with { DisplayName = Name.Trim(), SortOrder = _accounts.GetAll().Count };
         _accounts.Save(account);
-        _credentials.SetPassword(account.Id, Password, CredentialKind.ImapPassword);
+        _credentials.SetPassword(account.Id, Password, CredentialKind.Imap);
         Log.Info($"Account set up for {MailDomains.DomainOf(account.EmailAddress)} via {candidate.Source}: " +
                  $"IMAP {account.Imap.Host}:{account.Imap.Port}, SMTP {account.Smtp.Host}:{account.Smtp.Port}");
         _saved = account;

@@ -371,7 +371,7 @@ public sealed partial class MessageListViewModel : ObservableObject
     public static IReadOnlyList<Option<MessageSortField>> SortOptions { get; } =
     [
         new(MessageSortField.Date, "Date"),
-        new(MessageSortField.Party, "From / To"),
+        new(MessageSortField.Sender, "From / To"),
         new(MessageSortField.Subject, "Subject"),
         new(MessageSortField.Size, "Size"),
     ];
@@ -379,7 +379,7 @@ public sealed partial class MessageListViewModel : ObservableObject
     public static IReadOnlyList<Option<MessageGrouping>> GroupOptions { get; } =
     [
         new(MessageGrouping.Date, "Date"),
-        new(MessageGrouping.Party, "From / To"),
+        new(MessageGrouping.Sender, "From / To"),
         new(MessageGrouping.None, "None"),
     ];
 
@@ -501,7 +501,7 @@ public sealed partial class MessageListViewModel : ObservableObject
                 _actions.SetFlagged(messages, flagOn);
                 ReplaceRows(rows, r => r with { Message = WithFlag(r.Message, MessageFlags.Flagged, flagOn) });
                 return true;
-            case MessageAction.Read:
+            case MessageAction.ToggleRead:
                 return SetRead(rows, rows.Any(r => r.IsUnread));
             case MessageAction.Pin:
                 // Client-side: pins are kept locally, with no server round trip.
@@ -511,7 +511,7 @@ public sealed partial class MessageListViewModel : ObservableObject
                         _pins.SetPinned(folder.AccountId, MessageKey.Of(row.Message), pinOn);
                 Reload(rebuild: false);
                 return true;
-            case MessageAction.RemindMe:
+            case MessageAction.Remind:
                 _reminders.Prompt(messages);
                 return true;
             case MessageAction.Delete:
@@ -779,7 +779,7 @@ public sealed partial class MessageListViewModel : ObservableObject
             {
                 messages = _cache.GetMessages(folder, settings.SortBy, settings.SortDescending, limit, 0, unreadOnly, keep, tab).ToList();
                 hasMore = messages.Count == limit;
-                if (hasMore && settings.Pinned == PinnedPlacement.Separate)
+                if (hasMore && settings.Pinned == PinnedPlacement.Top)
                 {
                     // Pins past the loaded chunk would otherwise only show once the
                     // list scrolls that far.
@@ -834,7 +834,7 @@ public sealed partial class MessageListViewModel : ObservableObject
             ClearChecked();
             _rows = new ObservableCollection<MessageRow>(loaded);
             var view = new ListCollectionView(_rows);
-            if (settings.GroupBy != MessageGrouping.None || settings.Pinned == PinnedPlacement.Separate ||
+            if (settings.GroupBy != MessageGrouping.None || settings.Pinned == PinnedPlacement.Top ||
                 folder?.Role == FolderRole.Reminders)
                 view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(MessageRow.Group)));
             Items = view;
@@ -917,7 +917,7 @@ public sealed partial class MessageListViewModel : ObservableObject
                     : folder.Name;
             return MessageRow.Create(m, folder, settings, pinned.Contains(key), reminders.GetValueOrDefault((folder.AccountId, key)), now, culture, context, byDue);
         });
-        return (settings.Pinned != PinnedPlacement.Separate || byDue
+        return (settings.Pinned != PinnedPlacement.Top || byDue
              ? rows : rows.OrderByDescending(r => r.IsPinned)).ToList();   // pins first only where they're grouped on top, never over due order
     }
 }

@@ -40,7 +40,7 @@ public sealed record MessageRow(
     text = local.Date == now.Date ? local.ToString("t", culture)
         : local.Date > now.Date.AddDays(-7) && local <= now ? local.ToString("ddd", culture) + " " + local.ToString("t", culture)
         : local.ToString("d", culture);
-    var group = pinned && view.Pinned == PinnedPlacement.Above ? PinnedGroup
+    var group = pinned && view.Pinned == PinnedPlacement.Top ? PinnedGroup
         : view.GroupBy switch
         {
           MessageGrouping.Date => DateGroups.Of(local, now, culture),

@@ -86,13 +86,13 @@ public sealed partial class MessageViewModel : ObservableObject
 
         if (LocalMail.IsLocal(message.Id))
         {
-            if (!DeleteConfirmation.Ask(local: true, (message, false, null))) return false;
+            if (!DeleteConfirmation.Ask(true, [(message, false, null)])) return false;
             localMail.Remove(LocalMail.RowId(message.Id));
             return true;
         }
 
         var reminder = reminders.For(message);
-        if (!DeleteConfirmation.Ask(actions.DeletesPermanently([message]), (message, IsPinned, reminder))) return false;
+        if (!DeleteConfirmation.Ask(actions.DeletesPermanently([message]), [(message, IsPinned, reminder)])) return false;
         try { actions.Delete([message]); }
         catch (MailException ex) { Dialogs.Show(ex.Message, "Delete", icon: MessageBoxImage.Warning); return false; }
         DismissImportant(reminder);
@@ -101,7 +101,7 @@ public sealed partial class MessageViewModel : ObservableObject
 
     private void DismissImportant(Reminder? reminder, string? accountId = null)
     {
-        if (reminder is { Important: true }) reminders.Dismiss([accountId is null ? reminder : reminder with { AccountId = accountId }], important: true);
+        if (reminder is { Important: true }) reminders.Dismiss([accountId is null ? reminder : reminder with { AccountId = accountId }], asked: true);
     }
 
     public event Action<MessageSummary>? MoveRequested;
@@ -123,7 +123,7 @@ public sealed partial class MessageViewModel : ObservableObject
 
         var discarding = target.Role == FolderRole.Trash;
         var reminder = discarding ? reminders.For(message) : null;
-        if (discarding && !DeleteConfirmation.Ask(local: false, (message, IsPinned, reminder))) return false;
+        if (discarding && !DeleteConfirmation.Ask(false, [(message, IsPinned, reminder)])) return false;
 
         if (AccountOf(message) != target.AccountId)
         {
@@ -186,7 +186,7 @@ public sealed partial class MessageViewModel : ObservableObject
     [RelayCommand]
     private void Remind()
     {
-        if (Message is { } message) reminders.Prompt(message);
+        if (Message is { } message) reminders.Prompt([message]);
     }
 
     private void RefreshReminder()
@@ -345,7 +345,7 @@ public sealed partial class MessageViewModel : ObservableObject
         : "Open the sender's unsubscribe page in your browser.";
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowUnsubscribe))] public partial bool UnsubscribeRequested { get; private set; }
 
-    public bool ShowMoveToPrimary => Message is { Category: MessageCategory.Promotions or MessageCategory.Screened, FromAddress.Length: > 0 }
+    public bool ShowMoveToPrimary => Message is { Category: MessageCategory.Promotions or MessageCategory.Uncategorized, FromAddress.Length: > 0 }
                                      && !IsLocal
                                      && !MovedToPrimary
                                      && view.Settings.InboxTabs
@@ -393,7 +393,7 @@ public sealed partial class MessageViewModel : ObservableObject
                 }
                 catch (MailException ex) { Dialogs.Show($"Not sent. {ex.Message}", "Unsubscribe", icon: MessageBoxImage.Warning); }
                 break;
-            case UnsubscribeAction.Page when content.Unsubscribe?.Web is { } web:
+            case UnsubscribeAction.Web when content.Unsubscribe?.Web is { } web:
                 Browser.Open(web.AbsoluteUri);
                 break;
         }
@@ -413,7 +413,7 @@ public sealed partial class MessageViewModel : ObservableObject
         : Task.CompletedTask;
 
     [RelayCommand]
-    private Task ForwardAsAttachment() => Message is { } message ? composer.ForwardAsAttachmentAsync(message) : Task.CompletedTask;
+    private Task ForwardAsAttachment() => Message is { } message ? composer.ForwardAsAttachmentAsync([message]) : Task.CompletedTask;
 
     [RelayCommand]
     private void Compose(MailtoLink? link) => composer.NewFromLink(link, Message is { } message ? AccountOf(message) : null);

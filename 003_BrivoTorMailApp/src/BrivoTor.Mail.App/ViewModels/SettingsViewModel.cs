@@ -59,12 +59,12 @@ public sealed partial class SettingsViewModel : ObservableObject
         [
             (MessageAction.Pin, "Pin"),
             (MessageAction.Flag, "Flag"),
-            (MessageAction.Snooze, "Remind me"),
+            (MessageAction.Remind, "Remind me"),
             (MessageAction.ToggleRead, "Mark read / unread"),
             (MessageAction.Delete, "Delete"),
         ], _view.Settings.HoverActions, chosen => Update(s => s with { HoverActions = chosen }));
         Columns = new ChoiceList<MessageColumn>(
-            Enum.GetValues<MessageColumn>().Select(c => (c, c == MessageColumn.Read ? "Status icons" : ShellWindow.ColumnName(c))),
+            Enum.GetValues<MessageColumn>().Select(c => (c, c == MessageColumn.Status ? "Status icons" : ShellWindow.ColumnName(c))),
             _view.Settings.Columns.Select(c => c.Column).ToList(), chosen =>
             {
                 var widths = _view.Settings.Columns.ToDictionary(c => c.Column, c => c.Width);
@@ -172,9 +172,9 @@ public sealed partial class SettingsViewModel : ObservableObject
     public bool NewMailSound { get => _view.Settings.NewMailSound; set => Update(s => s with { NewMailSound = value }); }
     public bool AlwaysLoadPictures { get => _view.Settings.AlwaysLoadPictures; set => Update(s => s with { AlwaysLoadPictures = value }); }
     public bool InboxTabs { get => _view.Settings.InboxTabs; set => Update(s => s with { InboxTabs = value }); }
-    public bool UpdatesAutomatic { get => Updates.Mode == UpdateMode.Automatic; set => SetMode(UpdateMode.Automatic, value); }
+    public bool UpdatesAutomatic { get => Updates.Mode == UpdateMode.AutoInstall; set => SetMode(UpdateMode.AutoInstall, value); }
     public bool UpdatesNotify { get => Updates.Mode == UpdateMode.Notify; set => SetMode(UpdateMode.Notify, value); }
-    public bool UpdatesManual { get => Updates.Mode == UpdateMode.Manual; set => SetMode(UpdateMode.Manual, value); }
+    public bool UpdatesManual { get => Updates.Mode == UpdateMode.ManualOnly; set => SetMode(UpdateMode.ManualOnly, value); }
     // RadioButtons send `true` for the winner and `false` for the rest - ignore the `false`s, or the three become "turn every one off".
     private void SetMode(UpdateMode mode, bool chosen) { if (chosen) Updates.Mode = mode; }
     private void OnUpdatesChanged(object? sender, PropertyChangedEventArgs e)
@@ -197,7 +197,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// <summary>The text-size choices.</summary>
     public static IReadOnlyList<Option<TextSize>> TextSizeChoices { get; } =
     [
-        new(TextSize.Normal, "Normal"),
+        new(TextSize.Medium, "Normal"),
         new(TextSize.Large, "Large"),
         new(TextSize.Larger, "Larger"),
         new(TextSize.Largest, "Largest"),
@@ -206,12 +206,12 @@ public sealed partial class SettingsViewModel : ObservableObject
     [
         new(ListLayout.Stacked, "Stacked (sender, subject, preview)"),
         new(ListLayout.Columns, "Columns"),
-        new(ListLayout.Auto, "Automatic (columns when wide)"),
+        new(ListLayout.Classic, "Automatic (columns when wide)"),
     ];
     public static IReadOnlyList<Option<int>> PreviewLineChoices { get; } = [new(0, "None"), new(1, "1 line"), new(2, "2 lines"), new(3, "3 lines")];
     public static IReadOnlyList<Option<Density>> Densities { get; } = [new(Density.Compact, "Compact"), new(Density.Normal, "Normal"), new(Density.Roomy, "Roomy")];
     public static IReadOnlyList<Option<PinnedPlacement>> PinnedChoices { get; } =
-        [new(PinnedPlacement.Section, "In a section at the top"), new(PinnedPlacement.InPlace, "In place, with a pin")];
+        [new(PinnedPlacement.Top, "In a section at the top"), new(PinnedPlacement.InPlace, "In place, with a pin")];
     public static IReadOnlyList<Option<int>> PageSizeChoices { get; } =
         [new(0, "Scroll continuously"), new(15, "15"), new(25, "25"), new(50, "50"), new(100, "100"), new(200, "200")];
     public static IReadOnlyList<Option<ReadingPanePosition>> ReadingPaneChoices { get; } =

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BrivoTor.Mail.App.Services;
 using BrivoTor.Mail.Core.Accounts;
-using BrivoTor.Mail.Core.AI;
 using BrivoTor.Mail.Core.Contacts;
 using BrivoTor.Mail.Core.Mail;
 using BrivoTor.Mail.Core.Settings;
@@ -238,7 +237,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
         changes.Changed += change =>
         {
-            if (change.Origin != ChangeOrigin.Cloud) return;
+            if (change.Origin != ChangeOrigin.Sync) return;
             Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 if (change.Kinds.HasFlag(UserDataKinds.Favorites)) folders.ReloadFavorites();

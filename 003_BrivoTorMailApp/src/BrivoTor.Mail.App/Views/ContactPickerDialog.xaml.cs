@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 using BrivoTor.Mail.App.Controls;
+using BrivoTor.Mail.App.ViewModels;
 using BrivoTor.Mail.Core.Contacts;
 using BrivoTor.Mail.Core.Mail;
 

@@ -2,7 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using BrivoTor.Mail.App.Services;
-using BrivoTor.Mail.Core.SimpleMarkdown;
+using static BrivoTor.Mail.Core.SimpleMarkdown;
 
 namespace BrivoTor.Mail.App.Views;
 
@@ -53,7 +53,7 @@ public static class Documents
         {
             case Kind.Heading:
                 return Heading(text);
-            case Kind.Item:
+            case Kind.Bullet:
                 var row = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
                 var bullet = new TextBlock { Text = "•", Width = 18, Margin = new Thickness(6, 0, 0, 0) };
                 DockPanel.SetDock(bullet, Dock.Left);

@@ -75,7 +75,7 @@ public partial class FeedbackWindow : Window
                 null,
                 null,
                 null);
-            _sender.Send(draft, DraftSource.None, null, saveToSent: false);
+            _sender.Send(draft, DraftSource.None, null, keepRecord: false);
             _sent = true;
             _outbox.Send(_from.Id);
             Close();

@@ -38,12 +38,12 @@ public partial class MailboxSpaceWindow : Window
         var fullest = report.Quota.Fullest?.Level ?? QuotaLevel.Ok;
         Hint.Text = fullest switch
         {
-            QuotaLevel.Critical => "Your mailbox is full, so new mail may be refused until you make room. Delete messages you don't need, then empty Trash.",
+            QuotaLevel.Full => "Your mailbox is full, so new mail may be refused until you make room. Delete messages you don't need, then empty Trash.",
             QuotaLevel.Warning => "Your mailbox is nearly full. Delete messages you don't need, then empty Trash, to make room.",
             _ => "Deleted messages still take space until Trash is emptied."
         };
         Hint.SetResourceReference(Control.ForegroundProperty,
-            fullest == QuotaLevel.Critical ? "SystemFillColorCriticalBrush" : "TextFillColorSecondaryBrush");
+            fullest == QuotaLevel.Full ? "SystemFillColorCriticalBrush" : "TextFillColorSecondaryBrush");
 
         FolderList.ItemsSource = report.Folders;
         Usage.Visibility = report.Folders.Count > 0 ? Visibility.Visible : Visibility.Collapsed;

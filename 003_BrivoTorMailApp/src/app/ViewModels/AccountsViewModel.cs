@@ -15,7 +15,7 @@ public sealed partial class AccountsViewModel : ObservableObject
     public ObservableCollection<Account> Accounts { get; }
     public static IReadOnlyList<Option<TransportSecurity>> SecurityOptions { get; } =
     [
-        new (TransportSecurity.Tls, "SSL/TLS"),
+        new (TransportSecurity.SslOnConnect, "SSL/TLS"),
         new (TransportSecurity.StartTls, "STARTTLS"),
     ];
 
@@ -92,10 +92,10 @@ public sealed partial class AccountsViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsGmail), nameof(IsYahoo))]
     private string imapHost = "";
     [ObservableProperty] private int imapPort = 993;
-    [ObservableProperty] private TransportSecurity imapSecurity = TransportSecurity.Tls;
+    [ObservableProperty] private TransportSecurity imapSecurity = TransportSecurity.SslOnConnect;
     [ObservableProperty] private string smtpHost = "";
     [ObservableProperty] private int smtpPort = 465;
-    [ObservableProperty] private TransportSecurity smtpSecurity = TransportSecurity.Tls;
+    [ObservableProperty] private TransportSecurity smtpSecurity = TransportSecurity.SslOnConnect;
     [ObservableProperty] private string smtpUsername = "";
     [ObservableProperty] private int fullSyncMinutes = 10;
     [ObservableProperty] private string? status; // Also used by the Test button
@@ -150,7 +150,7 @@ public sealed partial class AccountsViewModel : ObservableObject
     private static int SwapDefaultPort(int port, int sslPort, int startTlsPort, TransportSecurity security) => security switch
     {
         TransportSecurity.StartTls when port == sslPort => startTlsPort,
-        TransportSecurity.Tls when port == startTlsPort => sslPort,
+        TransportSecurity.SslOnConnect when port == startTlsPort => sslPort,
         _ => port,
     };
 
@@ -411,10 +411,10 @@ public sealed partial class AccountsViewModel : ObservableObject
         if (!IsNew || value is null) return;
         ProviderDefaults? provider = value.Value;
         ImapHost = provider?.Imap.Host ?? "";
-        ImapSecurity = provider?.Imap.Security ?? TransportSecurity.Tls;
+        ImapSecurity = provider?.Imap.Security ?? TransportSecurity.SslOnConnect;
         ImapPort = provider?.Imap.Port ?? 993;
         SmtpHost = provider?.Smtp.Host ?? "";
-        SmtpSecurity = provider?.Smtp.Security ?? TransportSecurity.Tls;
+        SmtpSecurity = provider?.Smtp.Security ?? TransportSecurity.SslOnConnect;
         SmtpPort = provider?.Smtp.Port ?? 465;
     }
 

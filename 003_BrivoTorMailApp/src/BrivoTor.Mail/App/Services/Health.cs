@@ -26,7 +26,7 @@ public sealed class Health(ISettingsStore settings)
 
         switch (LastSessionRule.Judge(written, boot))
         {
-            case LastSession.EndedBadly:
+            case LastSession.Crashed:
                 Log.Info("The last session ended unexpectedly");
                 Change(h => h with { BadExits = h.BadExits + 1 });
                 break;

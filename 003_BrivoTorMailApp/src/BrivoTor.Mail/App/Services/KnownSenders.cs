@@ -15,7 +15,7 @@ public sealed class KnownSenders(
     IPrimarySenderStore primary,
     IUserDataChanges changes)
 {
-    private const UserDataKinds Sources = UserDataKinds.Contacts | UserDataKinds.Recipients | UserDataKinds.Primary;
+    private const UserDataKinds Sources = UserDataKinds.Contacts | UserDataKinds.Recipients | UserDataKinds.PrimarySenders;
 
     /// <summary>Raised after a fill that set any addresses.</summary>
     public event Action? Moved;

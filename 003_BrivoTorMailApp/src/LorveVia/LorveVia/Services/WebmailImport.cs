@@ -72,7 +72,7 @@ public sealed class WebmailImport
 
         // An account can be signed in without its password having been
         // saved — that's a state to explain, not a stack trace.
-        string password = _credentials.GetPassword(account.Id, CredentialKind.Mail)
+        string password = _credentials.GetPassword(account.Id, CredentialKind.Imap)
             ?? throw new WebmailImportException(
                 $"No password is saved for {address}. Open Settings › Accounts and enter it.");
 
