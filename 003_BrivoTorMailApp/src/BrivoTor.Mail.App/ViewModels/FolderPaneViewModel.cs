@@ -396,8 +396,8 @@ public sealed partial class FolderPaneViewModel : ObservableObject
         return node;
     }
 
-    /// <summary>Keeps the selection on its row; when that row went, the row remembered under its key (a
-    /// renamed folder's), else the Inbox asked for, else the first Inbox.</summary>
+    /// <summary>The Inbox asked for, once it is there; otherwise the selection stays on its row, and when that
+    /// row went, moves to the row remembered under its key (a renamed folder's), else to the first Inbox.</summary>
     private void RestoreSelection()
     {
         if (_openInbox is { } id && Reveal(id, InboxKey(id)))
