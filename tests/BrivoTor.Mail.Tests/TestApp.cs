@@ -60,7 +60,7 @@ sealed class TestApp : IAsyncDisposable
             .AddSingleton<ImapSessions>()
             .AddSingleton<IAccountVerifier, AccountVerifier>()
             .AddSingleton<IFolderActions, FolderActions>()
-            // IMailActions (MailActions) joins here once it exists.
+            .AddSingleton<IMailActions, MailActions>()
             .AddSingleton<IMessageReader>(sp => new MessageReader(
                 sp.GetRequiredService<ImapSessions>(), sp.GetRequiredService<IMailCache>(),
                 sp.GetRequiredService<ISyncCache>(), sp.GetRequiredService<ILocalMail>(), null))
