@@ -130,10 +130,10 @@ internal sealed class FolderSynchronizer
         }
 
         // When the numbering changed, only the UIDs above the saved UIDNEXT
-        // are asked for; otherwise the full UID list catches deletions and
-        // finds what the cache is missing.
+        // are asked for; otherwise (a discarded cache included) the full UID
+        // list catches deletions and finds what the cache is missing.
         List<uint> remaining;
-        if (differs)
+        if (differs && previous is not null)
         {
             if (previous is not null && folder.UidNext is UniqueId now)
             {
@@ -157,10 +157,16 @@ internal sealed class FolderSynchronizer
             var cachedNow = _cache.GetFlags(folderId);
             var pending = _cache.GetPendingUids(folderId);
 
-            remaining = [.. uids
-                .Where(u => !cachedNow.ContainsKey(u.Id) && !pending.Contains(u.Id))
-                .Select(u => u.Id)
-                .OrderDescending()];  // newest first — the part people look at first
+            // Flags changed elsewhere (read or flagged on another device) reach the cache too.
+            var plan = SyncPlan.Compute(cachedNow, [.. uids.Select(u => u.Id)],
+                await FetchFlagsAsync(folder, folderId, cachedNow.Count, ct), pending);
+            if (plan.FlagChanges.Count > 0)
+            {
+                _cache.UpdateFlags(folderId, plan.FlagChanges);
+                onProgress();
+            }
+
+            remaining = [.. plan.Added];  // newest first — the part people look at first
         }
 
         if (!await FetchNewAsync(folder, folderId, folder.Name,
@@ -334,6 +340,19 @@ internal sealed class FolderSynchronizer
         IList<IMessageSummary> fetched = await folder.FetchAsync(missing, MessageSummaryItems.UniqueId | MessageSummaryItems.PreviewText, ct);
         _cache.SetPreviews(folderId, fetched.Where(s => s.PreviewText is not null)
             .ToDictionary(s => s.UniqueId.Id, s => Previews.From(s.PreviewText)));
+    }
+
+    /// <summary>The flags on the server, only those changed since the saved
+    /// HIGHESTMODSEQ where the folder keeps one; none while nothing is cached.</summary>
+    private async Task<IEnumerable<(uint Uid, MessageFlags Flags)>> FetchFlagsAsync(
+        IMailFolder folder, long folderId, int cached, CancellationToken ct)
+    {
+        if (cached == 0) return [];
+        var request = new FetchRequest(MessageSummaryItems.UniqueId | MessageSummaryItems.Flags)
+        {
+            ChangedSince = folder.Supports(FolderFeature.ModSequences) ? _cache.GetSyncState(folderId)?.HighestModSeq : null,
+        };
+        return (await folder.FetchAsync(UniqueIdRange.All, request, ct)).Select(s => (s.UniqueId.Id, ToFlags(s.Flags)));
     }
 
     static NewMessage ToNewMessage(IMessageSummary s)
