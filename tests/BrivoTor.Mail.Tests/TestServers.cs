@@ -42,7 +42,7 @@ static class TestServers
     {
         using var client = await ConnectAsync(user);
         var personal = client.GetFolder(client.PersonalNamespaces[0]);
-        foreach (var folder in (await personal.GetSubfoldersAsync(true)).Prepend(client.Inbox).DistinctBy(f => f.FullName))
+        foreach (var folder in (await personal.GetSubfoldersAsync(false)).Prepend(client.Inbox).DistinctBy(f => f.FullName))
         {
             if (folder.Attributes.HasFlag(FolderAttributes.NonExistent)) continue;
             var special = folder.Attributes & (FolderAttributes.Drafts | FolderAttributes.Sent | FolderAttributes.Trash
