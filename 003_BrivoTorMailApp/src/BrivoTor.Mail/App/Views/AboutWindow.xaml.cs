@@ -11,11 +11,16 @@ namespace BrivoTor.Mail.App.Views;
 public partial class AboutWindow : Window
 {
     private readonly Func<LicenseWindow> _licenseWindow;
+    private readonly Func<UpdateCheckWindow> _updateCheckWindow;
+    private readonly Func<PrivacyWindow> _privacyWindow;
     private readonly SupportOpener _support;
 
-    public AboutWindow(UpdateService updates, Func<LicenseWindow> licenseWindow, SupportOpener support)
+    public AboutWindow(UpdateService updates, Func<LicenseWindow> licenseWindow, SupportOpener support,
+        Func<UpdateCheckWindow> updateCheckWindow, Func<PrivacyWindow> privacyWindow)
     {
         _licenseWindow = licenseWindow;
+        _updateCheckWindow = updateCheckWindow;
+        _privacyWindow = privacyWindow;
         _support = support;
         InitializeComponent();
         DataContext = updates;
@@ -41,6 +46,20 @@ public partial class AboutWindow : Window
         var license = _licenseWindow();
         license.Owner = this;
         license.ShowDialog();
+    }
+
+    private void CheckForUpdates_Click(object sender, RoutedEventArgs e)
+    {
+        var check = _updateCheckWindow();
+        check.Owner = this;
+        check.ShowDialog();
+    }
+
+    private void Privacy_Click(object sender, RoutedEventArgs e)
+    {
+        var privacy = _privacyWindow();
+        privacy.Owner = this;
+        privacy.ShowDialog();
     }
 
     private void Support_Click(object sender, RoutedEventArgs e)
