@@ -271,7 +271,7 @@ public sealed partial class ShellViewModel : ObservableObject
         bool inboxTabs = view.Settings.InboxTabs;
         view.PropertyChanged += (_, _) =>
         {
-            if (view.Settings.ReadingPane != ReadingPanePosition.Bottom)
+            if (view.Settings.ReadingPane != ReadingPanePosition.FullPage)
                 IsReading = false;
             _showSelected.Trigger();
             if (view.Settings.InboxTabs != inboxTabs)
@@ -313,7 +313,7 @@ public sealed partial class ShellViewModel : ObservableObject
         bool shows = View.Settings.ReadingPane switch
         {
             ReadingPanePosition.Off => false,
-            ReadingPanePosition.Bottom => IsReading,
+            ReadingPanePosition.FullPage => IsReading,
             _ => true
         };
         if (shows && IsReading && Messages.Selected is null)
