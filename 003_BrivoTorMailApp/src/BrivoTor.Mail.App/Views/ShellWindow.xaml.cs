@@ -95,7 +95,7 @@ public partial class ShellWindow : Window
         };
         vm.Messages.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(MessageListViewModel.Selected) && List.SelectedItem is { } selected)
+            if (e.PropertyName == nameof(MessageListViewModel.Selected) && vm.Messages.Selected is { } selected)
                 List.ScrollIntoView(selected);
         };
         vm.Reading.MoveRequested += async message =>
@@ -277,6 +277,7 @@ public partial class ShellWindow : Window
 
     private void HeldNotice_Click(object sender, RoutedEventArgs e)
     {
+        vm.Messages.HoldNewRows = false;
         if (List.Items.Count > 0) List.ScrollIntoView(List.Items[0]);
     }
 
@@ -351,6 +352,7 @@ public partial class ShellWindow : Window
 
     private void Root_PreviewDragOver(object sender, DragEventArgs e)
     {
+        if (!e.Data.GetDataPresent(typeof(MessageRow[]))) return;
         dragCard?.MoveTo(e.GetPosition(Root));
         e.Effects = DragDropEffects.None;
     }
