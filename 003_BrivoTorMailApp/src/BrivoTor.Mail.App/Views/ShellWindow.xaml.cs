@@ -479,7 +479,10 @@ public partial class ShellWindow : Window
 
     private void ReplyAll_Click(object sender, RoutedEventArgs e) => vm.ReplyOrForwardAsync(forward: false, all: true).LogFaults("Replying failed");
 
-    private void Forward_Click(object sender, RoutedEventArgs e) => vm.ReplyOrForwardAsync(forward: true, all: false).LogFaults("Forwarding failed");
+    private void Forward_Click(object sender, RoutedEventArgs e)
+    {
+        if (vm.Messages.Selected is { } row) vm.ForwardAsync(row.Message).LogFaults("Forwarding failed");
+    }
 
     private void ForwardAsAttachment_Click(object sender, RoutedEventArgs e) =>
         vm.ForwardAsAttachmentAsync(Chosen().Select(r => r.Message).ToList()).LogFaults("Forwarding failed");
