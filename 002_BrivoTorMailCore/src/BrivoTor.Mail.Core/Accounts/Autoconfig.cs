@@ -49,7 +49,8 @@ public static class Autoconfig
             Username(imap.Value.Pattern, email),
             source,
             string.IsNullOrEmpty(displayShortName) ? null : displayShortName,
-            OAuthOnly: !imap.Value.PasswordApplies || !smtp.Value.PasswordApplies);
+            OAuthOnly: !imap.Value.PasswordApplies || !smtp.Value.PasswordApplies)
+        { UsernameIsStated = !string.IsNullOrEmpty(imap.Value.Pattern) };
     }
 
     private static IEnumerable<XElement> Servers(XElement provider, string element, string type)

@@ -37,6 +37,6 @@ public static class RawHeaders
         var end = System.MemoryExtensions.IndexOf(System.MemoryExtensions.AsSpan(mime), "\r\n\r\n"u8);
         if (end < 0) end = System.MemoryExtensions.IndexOf(System.MemoryExtensions.AsSpan(mime), "\n\n"u8);
         var headers = end < 0 ? mime : mime[..end];
-        return System.Text.Encoding.UTF8.GetString(headers).TrimEnd();
+        return Text(headers).TrimEnd();
     }
 }
