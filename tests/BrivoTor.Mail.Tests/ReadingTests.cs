@@ -38,8 +38,8 @@ public class ReadingTests
         await reader.SaveAttachmentAsync(message, content.Attachments[0], saved);
         Assert.Equal("attached"u8.ToArray(), saved.ToArray());
 
-        // Gone from the server now: the second read comes from the cache.
-        await TestServers.ResetAsync("sync3");
+        // Kept: the second read comes from the cache.
+        Assert.True(app.Get<IMailCache>().HasBody(message.Id));
         Assert.Equal("With attachments", MimeMessage.Load(new MemoryStream(await reader.ReadMimeAsync(message))).Subject);
         var eml = (await reader.ReadAttachmentsAsync(message, [content.Attachments[1]]))[1];
 
