@@ -11,8 +11,8 @@ sudo=""; [ "$(id -u)" = 0 ] || sudo=sudo
 answers() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 
 if ! command -v dovecot >/dev/null || ! command -v postfix >/dev/null || [ ! -x /usr/lib/dovecot/lmtp ]; then
-  $sudo apt-get update -qq
-  $sudo env DEBIAN_FRONTEND=noninteractive apt-get install -y -qq dovecot-imapd dovecot-lmtpd postfix openssl >/dev/null
+  $sudo apt-get update -qq </dev/null >/dev/null 2>&1
+  $sudo env DEBIAN_FRONTEND=noninteractive apt-get install -y -qq dovecot-imapd dovecot-lmtpd postfix openssl </dev/null >/dev/null 2>&1
 fi
 
 if ! answers 10993; then
@@ -23,14 +23,14 @@ if ! answers 10993; then
   $sudo cp "$here/users" "$run/users"
   sed "s|@RUN@|$run|g" "$here/dovecot.conf" | $sudo tee "$run/dovecot.conf" >/dev/null
   $sudo chown -R mail:mail "$run/mail"
-  $sudo dovecot -c "$run/dovecot.conf"
+  $sudo dovecot -c "$run/dovecot.conf" </dev/null >/dev/null 2>&1
 fi
 
 if ! answers 10587; then
   $sudo postfix stop >/dev/null 2>&1 || true
   sed "s|@RUN@|$run|g" "$here/postfix-main.cf" | $sudo tee /etc/postfix/main.cf >/dev/null
   $sudo cp "$here/postfix-master.cf" /etc/postfix/master.cf
-  $sudo postfix start >/dev/null 2>&1
+  $sudo postfix start </dev/null >/dev/null 2>&1
 fi
 
 for port in 10143 10993 10587 10465; do
