@@ -157,11 +157,12 @@ public sealed class ImapSessions : IAsyncDisposable
         }
 
         var session = _sessions.GetOrAdd(account.Id, static _ => new Session());
-        var client = await session.BorrowAsync(account, _credentials, ct);
+        ImapClient? client = null;
 
         var keep = false;
         try
         {
+            client = await session.BorrowAsync(account, _credentials, ct);
             var result = await action(client);
             keep = true;
             return result;
@@ -173,7 +174,7 @@ public sealed class ImapSessions : IAsyncDisposable
         finally
         {
             // Healthy clients are parked for reuse, faulted ones disposed.
-            session.Return(client, keep);
+            if (client is not null) session.Return(client, keep);
         }
     }
 
