@@ -147,6 +147,24 @@ public class SyncTests
     }
 
     [Fact]
+    public async Task A_message_deleted_elsewhere_leaves_the_cache_and_its_list_is_told()
+    {
+        await using var app = await IdlingAsync();
+        var inbox = Folder(app, FolderRole.Inbox)!;
+        var changed = new List<long>();
+        app.Get<ISyncEngine>().MessagesChanged += id => { lock (changed) changed.Add(id); };
+        using (var server = await TestServers.ConnectAsync("sync2"))
+        {
+            await server.Inbox.OpenAsync(FolderAccess.ReadWrite);
+            await server.Inbox.AddFlagsAsync(0, MailKit.MessageFlags.Deleted, true);
+            await server.Inbox.ExpungeAsync();
+        }
+
+        await Until(() => { lock (changed) return changed.Contains(inbox.Id); });
+        Assert.Equal(0, Folder(app, FolderRole.Inbox)!.MessageCount);
+    }
+
+    [Fact]
     public async Task A_wrong_password_is_the_accounts_problem()
     {
         await using var app = new TestApp();
@@ -160,5 +178,8 @@ public class SyncTests
         Assert.Equal(account.Id, problems[0].Item1);
         Assert.Equal("The username or password was rejected.", problems[0].Item2?.Message);
         Assert.True(app.Get<IReachability>().IsReachable(account.Id));
+        // An action's own sign-in fails the same way, not as MailKit's error.
+        var refused = await Assert.ThrowsAsync<MailException>(() => app.Get<IFolderActions>().CreateAsync(account.Id, null, "Plans"));
+        Assert.Equal("The username or password was rejected.", refused.Message);
     }
 }

@@ -150,7 +150,8 @@ internal sealed class FolderSynchronizer
         {
             IList<UniqueId> uids = await folder.SearchAsync(SearchQuery.All, ct);
 
-            _cache.RemoveMissing(folderId, [.. uids.Select(u => u.Id)]);
+            if (_cache.RemoveMissing(folderId, [.. uids.Select(u => u.Id)]))
+                onProgress(); // deleted or moved away elsewhere
 
             await UpdatePreviewsAsync(folderId, folder, ct);
 

@@ -30,8 +30,8 @@ public interface ISyncCache
     void UpdateFlags(long folderId, IReadOnlyList<(uint Uid, MessageFlags Flags)> changes);
     void RemoveMessages(long folderId, IReadOnlyCollection<uint> uids);
 
-    /// <summary>Drops the cached messages whose UIDs the server no longer lists.</summary>
-    void RemoveMissing(long folderId, IReadOnlyCollection<uint> onServer);
+    /// <summary>Drops the cached messages whose UIDs the server no longer lists; true when any were.</summary>
+    bool RemoveMissing(long folderId, IReadOnlyCollection<uint> onServer);
 
     /// <summary>The cached UIDs that have no preview yet.</summary>
     IReadOnlyList<uint> UidsWithoutPreview(long folderId);

@@ -287,10 +287,11 @@ public sealed class MailCache : IMailCache, ISyncCache, IKnownSenders
     }
 
     /// <summary>Drops the mirrored messages whose uids the server no longer lists.</summary>
-    public void RemoveMissing(long folderId, IReadOnlyCollection<uint> onServer)
+    public bool RemoveMissing(long folderId, IReadOnlyCollection<uint> onServer)
     {
         var gone = GetFlags(folderId).Keys.Except(onServer).ToList();
         if (gone.Count > 0) RemoveMessages(folderId, gone);
+        return gone.Count > 0;
     }
 
     public IReadOnlyList<uint> UidsWithoutPreview(long folderId)
