@@ -62,6 +62,18 @@ public sealed class MailCacheTests : IDisposable
     }
 
     [Fact]
+    public void From_To_sorts_the_inbox_by_sender_and_sent_mail_by_recipients()
+    {
+        _cache.AddMessages(Inbox, [Message(1, "a") with { FromName = "Zed", ToDisplay = "amy@example.com" },
+            Message(2, "b") with { FromName = "Bea", ToDisplay = "zoe@example.com" }]);
+        var inbox = _cache.GetFolder(Inbox)!;
+        uint[] Uids(IEnumerable<MessageSummary> list) => [.. list.Select(m => m.Uid)];
+
+        Assert.Equal([2u, 1], Uids(_cache.GetMessages(inbox, MessageSortField.Sender, descending: false)));
+        Assert.Equal([1u, 2], Uids(_cache.GetMessages(inbox with { Role = FolderRole.Sent }, MessageSortField.Sender, false)));
+    }
+
+    [Fact]
     public void Folder_counts_follow_the_messages_and_their_read_flag()
     {
         (int, int) Counts() => _cache.GetFolder(Inbox) is { } f ? (f.UnreadCount, f.MessageCount) : default;

@@ -10,7 +10,7 @@ public sealed record MailFolder(long Id, string AccountId, string Path, string N
     // IMAP's UIDVALIDITY for this folder — the value the local UIDs are valid under.
     uint? UidValidity = null) {
     /// <summary>List by person, or by place?</summary>
-    public bool ShowsRecipients => Role is FolderRole.Inbox or FolderRole.Sent or FolderRole.Drafts;
+    public bool ShowsRecipients => Role is FolderRole.Sent or FolderRole.Drafts;
 
     /// <summary>Virtual folders are local views, not mailboxes on the server.</summary>
     public bool IsVirtual => Role is FolderRole.Reminders or FolderRole.Outbox;
