@@ -349,7 +349,7 @@ public sealed partial class MessageViewModel : ObservableObject
                                      && !IsLocal
                                      && !MovedToPrimary
                                      && view.Settings.InboxTabs
-                                     && mail.GetFolder(Message.FolderId) is { Role: null };
+                                     && mail.GetFolder(Message.FolderId) is { Role: FolderRole.Inbox };
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowMoveToPrimary), nameof(MovedToPrimaryText))] public partial bool MovedToPrimary { get; private set; }
     public string MovedToPrimaryText => $"Mail from {SenderName} now goes to Primary";
