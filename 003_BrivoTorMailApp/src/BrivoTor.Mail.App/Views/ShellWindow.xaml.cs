@@ -104,7 +104,11 @@ public partial class ShellWindow : Window
                 $"Move \"{Subjects.Display(message.Subject)}\"", "Choose the folder to move it to.",
                 mail.GetFolder(message.FolderId));
             if (folder is not null && await vm.Reading.MoveOpenMessageAsync(folder))
+            {
+                // A transfer to another account tells the list nothing; it drops the row as a move within one does.
+                vm.Messages.OnMessagesChanged(message.FolderId);
                 vm.CloseFullPage();
+            }
         };
         alerts.OpenInboxRequested += accountId =>
         {
