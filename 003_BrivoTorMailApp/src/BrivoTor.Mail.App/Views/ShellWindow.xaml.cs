@@ -120,8 +120,8 @@ public partial class ShellWindow : Window
         // Sync starts once the window is up, after a first account where there is none yet.
         Loaded += (_, _) =>
         {
-            if (!vm.HasAccounts)
-                SetUpFirstAccount();
+            if (!vm.HasAccounts && SetUpFirstAccount())
+                return;   // the accounts window has started it
             vm.RestartSyncAsync().LogFaults("Starting sync failed");
         };
     }
@@ -533,24 +533,25 @@ public partial class ShellWindow : Window
         window.ShowDialog();
     }
 
-    /// <summary>The accounts window; changed accounts restart sync, and a new one's Inbox opens.</summary>
-    private void OpenAccounts(Window owner, Action<AccountsWindow>? begin = null)
+    /// <summary>The accounts window; changed accounts restart sync, and a new one's Inbox opens. True when sync restarted.</summary>
+    private bool OpenAccounts(Window owner, Action<AccountsWindow>? begin = null)
     {
         var window = accountsWindows();
         window.Owner = owner;
         begin?.Invoke(window);
         window.ShowDialog();
-        if (!window.ViewModel.HasChanges) return;
+        if (!window.ViewModel.HasChanges) return false;
         vm.RestartSyncAsync().LogFaults("Restarting sync failed");
         if (window.ViewModel.AddedAccountId is { } added) vm.ShowInbox(added);
+        return true;
     }
 
-    /// <summary>At first run, with no account yet: setting one up, or the full form where the simple setup can't.</summary>
-    private void SetUpFirstAccount()
+    /// <summary>At first run, with no account yet: setting one up, or the full form where the simple setup can't. True when that started sync.</summary>
+    private bool SetUpFirstAccount()
     {
         var result = Owned(setupWindows()).Ask();
         if (result.Outcome == SetupOutcome.SignedIn) vm.ShowInbox(result.Account!.Id);
-        else if (result.Outcome == SetupOutcome.Advanced) OpenAccounts(this, window => window.BeginAdd(result.Account!, result.Password));
+        return result.Outcome == SetupOutcome.Advanced && OpenAccounts(this, window => window.BeginAdd(result.Account!, result.Password));
     }
 }
 
