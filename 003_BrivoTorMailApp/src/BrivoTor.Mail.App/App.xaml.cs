@@ -413,7 +413,7 @@ public partial class App : Application
     /// On session end (sign-out, restart) there's no second to render a prompt, but a draft in an
     /// open compose window is saved without it the way closing the window would.
     /// </summary>
-    void KeepDraftsAtSessionEnd()
+    internal void KeepDraftsAtSessionEnd()
     {
         var saves = Task.WhenAll(Windows.OfType<ComposeWindow>().Select(w => w.SaveForShutdownAsync()));
         if (saves.IsCompleted) return;

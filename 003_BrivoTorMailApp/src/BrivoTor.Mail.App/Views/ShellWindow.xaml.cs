@@ -150,6 +150,7 @@ public partial class ShellWindow : Window
     protected override void OnClosing(CancelEventArgs e)
     {
         vm.SaveWindowPlacement(Placement.Capture(this));
+        ((App)Application.Current).KeepDraftsAtSessionEnd(); // the shutdown that follows answers no compose window's question: drafts kept as at sign-out
         base.OnClosing(e);
     }
 
