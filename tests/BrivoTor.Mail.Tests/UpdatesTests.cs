@@ -62,4 +62,8 @@ public class UpdatesTests
         Assert.False(UpdatePolicy.ReportsUsage(true, true, CheckOutcome.Ok));
         Assert.False(UpdatePolicy.ReportsUsage(true, false, CheckOutcome.Skipped));
     }
+
+    [Fact]
+    public void An_untouched_install_reports_the_default_theme_not_a_custom_one() =>
+        Assert.Equal("light", UsageReport.ThemeId(new AppearanceSettings().Theme, ["light", "system"]));
 }

@@ -6,10 +6,9 @@ public sealed record AppearanceSettings
 {
     public const string DefaultLookName = "My colors";
 
-    /// <see cref="ThemePreference" /> as its stored name: <c>Light</c> /
-    /// <c>Dark</c>, or a custom look id. A name it has never heard of falls
-    /// back to the system.
-    public string Theme { get; init; } = nameof(ThemePreference.useSystemSetting);
+    /// A built-in theme's id or a custom look id; null while none is chosen.
+    /// A name it has never heard of falls back to the default theme.
+    public string? Theme { get; init; }
 
     public TextSize TextSize { get; init; } = TextSize.Medium;
 

@@ -6,9 +6,6 @@ public enum TextSize { Medium, Large, Larger, Largest }
 
 public enum UpdateMode { AutoInstall, Notify, ManualOnly, None }
 
-/// <summary>The names the theme setting can take besides a custom look's id.</summary>
-public enum ThemePreference { useSystemSetting, Light, Dark }
-
 public enum ReadingPanePosition { Right, Bottom, Off, FullPage }
 
 public enum MessageGrouping { None, Date, Sender }
