@@ -88,6 +88,7 @@ public partial class ShellWindow : Window
 
         Arrange();
         vm.View.PropertyChanged += (_, _) => Arrange();
+        Themes.Changed += Arrange;   // a new text size: the preview lines' height follows
         vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(ShellViewModel.IsReading)) Arrange();
