@@ -298,6 +298,10 @@ public sealed partial class FolderPaneViewModel : ObservableObject
     [ObservableProperty]
     public partial MailFolder? SelectedFolder { get; private set; }
 
+    /// <summary>The Inboxes' unread mail as their rows count it, for the taskbar.</summary>
+    [ObservableProperty]
+    public partial int InboxUnread { get; private set; }
+
     /// <summary>Builds the tree again from the stores, with fresh counts.</summary>
     public void Refresh()
     {
@@ -346,6 +350,7 @@ public sealed partial class FolderPaneViewModel : ObservableObject
                 roots.Add(Node(old, AllRemindersKey, () => new FolderNode(ReminderFolder.All, this), _ => true));
             roots.AddRange(accountNodes);
             Roots.MergeFrom(roots, n => n.Key);
+            InboxUnread = byKey.Values.Where(f => f.Folder.Role == FolderRole.Inbox).Sum(f => f.Folder.UnreadCount);
         }
         finally
         {

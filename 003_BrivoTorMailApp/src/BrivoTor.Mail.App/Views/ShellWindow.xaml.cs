@@ -4,6 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Shell;
 using BrivoTor.Mail.App.Controls;
 using BrivoTor.Mail.App.Services;
 using BrivoTor.Mail.App.ViewModels;
@@ -89,6 +91,12 @@ public partial class ShellWindow : Window
         Arrange();
         vm.View.PropertyChanged += (_, _) => Arrange();
         Themes.Changed += Arrange;   // a new text size: the preview lines' height follows
+        ShowUnreadOnTaskbar();
+        vm.View.PropertyChanged += (_, _) => ShowUnreadOnTaskbar();
+        vm.Folders.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(FolderPaneViewModel.InboxUnread)) ShowUnreadOnTaskbar();
+        };
         vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(ShellViewModel.IsReading)) Arrange();
@@ -159,6 +167,25 @@ public partial class ShellWindow : Window
     {
         base.OnClosed(e);
         Application.Current.Shutdown(); // the app's other windows go with the main one
+    }
+
+    /// <summary>The Inboxes' unread count on the taskbar button, while Settings asks for it.</summary>
+    private void ShowUnreadOnTaskbar()
+    {
+        var count = vm.View.Settings.TaskbarBadge ? vm.Folders.InboxUnread : 0;
+        TaskbarItemInfo ??= new TaskbarItemInfo();
+        if (count == 0) { TaskbarItemInfo.Overlay = null; return; }
+
+        var label = count > 99 ? "99+" : count.ToString(CultureInfo.CurrentCulture);
+        var text = new FormattedText(label, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"),
+            label.Length > 1 ? 8 : 11, Brushes.White, VisualTreeHelper.GetDpi(this).PixelsPerDip);
+        var badge = new DrawingGroup();
+        using (var dc = badge.Open())
+        {
+            dc.DrawEllipse(Brushes.Crimson, null, new Point(8, 8), 8, 8);
+            dc.DrawText(text, new Point(8 - text.Width / 2, 8 - text.Height / 2));
+        }
+        TaskbarItemInfo.Overlay = new DrawingImage(badge);
     }
 
     // --- layout ------------------------------------------------------------------------------
