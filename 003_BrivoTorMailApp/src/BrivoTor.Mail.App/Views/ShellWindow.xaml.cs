@@ -538,7 +538,9 @@ public partial class ShellWindow : Window
 
     private void Settings_Click(object sender, RoutedEventArgs e) => OpenSettings(null);
 
-    private void Accounts_Click(object sender, RoutedEventArgs e) => OpenAccounts(this);
+    // From an account's menu, the window opens on that account.
+    private void Accounts_Click(object sender, RoutedEventArgs e) =>
+        OpenAccounts(this, ((FrameworkElement)sender).DataContext is AccountNode node ? window => window.ViewModel.Select(node.AccountId) : null);
 
     private void About_Click(object sender, RoutedEventArgs e) => Owned(aboutWindows()).ShowDialog();
 
