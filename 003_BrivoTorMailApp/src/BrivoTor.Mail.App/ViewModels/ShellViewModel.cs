@@ -526,6 +526,13 @@ public sealed partial class ShellViewModel : ObservableObject
 
     public Task RestartSyncAsync() => _sync.RestartAsync();
 
+    /// <summary>Sync's first start, once the window is up: what another computer changed is settled before the lists are drawn.</summary>
+    public async Task StartSyncAsync()
+    {
+        await _settingsSync.FirstSyncAsync(TimeSpan.FromSeconds(3));
+        await _sync.RestartAsync();
+    }
+
     private void OnFolderPaneChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName != nameof(FolderPaneViewModel.SelectedFolder)) return;

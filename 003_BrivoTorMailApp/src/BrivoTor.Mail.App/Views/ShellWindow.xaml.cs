@@ -131,7 +131,7 @@ public partial class ShellWindow : Window
         {
             if (!vm.HasAccounts && SetUpFirstAccount())
                 return;   // the accounts window has started it
-            vm.RestartSyncAsync().LogFaults("Starting sync failed");
+            vm.StartSyncAsync().LogFaults("Starting sync failed");
         };
     }
 
