@@ -4,6 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Shell;
 using BrivoTor.Mail.App.Controls;
 using BrivoTor.Mail.App.Services;
 using BrivoTor.Mail.App.ViewModels;
@@ -88,6 +90,13 @@ public partial class ShellWindow : Window
 
         Arrange();
         vm.View.PropertyChanged += (_, _) => Arrange();
+        Themes.Changed += Arrange;   // a new text size: the preview lines' height follows
+        ShowUnreadOnTaskbar();
+        vm.View.PropertyChanged += (_, _) => ShowUnreadOnTaskbar();
+        vm.Folders.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(FolderPaneViewModel.InboxUnread)) ShowUnreadOnTaskbar();
+        };
         vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(ShellViewModel.IsReading)) Arrange();
@@ -104,7 +113,11 @@ public partial class ShellWindow : Window
                 $"Move \"{Subjects.Display(message.Subject)}\"", "Choose the folder to move it to.",
                 mail.GetFolder(message.FolderId));
             if (folder is not null && await vm.Reading.MoveOpenMessageAsync(folder))
+            {
+                // A transfer to another account tells the list nothing; it drops the row as a move within one does.
+                vm.Messages.OnMessagesChanged(message.FolderId);
                 vm.CloseFullPage();
+            }
         };
         alerts.OpenInboxRequested += accountId =>
         {
@@ -116,9 +129,9 @@ public partial class ShellWindow : Window
         // Sync starts once the window is up, after a first account where there is none yet.
         Loaded += (_, _) =>
         {
-            if (!vm.HasAccounts)
-                SetUpFirstAccount();
-            vm.RestartSyncAsync().LogFaults("Starting sync failed");
+            if (!vm.HasAccounts && SetUpFirstAccount())
+                return;   // the accounts window has started it
+            vm.StartSyncAsync().LogFaults("Starting sync failed");
         };
     }
 
@@ -146,6 +159,7 @@ public partial class ShellWindow : Window
     protected override void OnClosing(CancelEventArgs e)
     {
         vm.SaveWindowPlacement(Placement.Capture(this));
+        ((App)Application.Current).KeepDraftsAtSessionEnd(); // the shutdown that follows answers no compose window's question: drafts kept as at sign-out
         base.OnClosing(e);
     }
 
@@ -153,6 +167,25 @@ public partial class ShellWindow : Window
     {
         base.OnClosed(e);
         Application.Current.Shutdown(); // the app's other windows go with the main one
+    }
+
+    /// <summary>The Inboxes' unread count on the taskbar button, while Settings asks for it.</summary>
+    private void ShowUnreadOnTaskbar()
+    {
+        var count = vm.View.Settings.TaskbarBadge ? vm.Folders.InboxUnread : 0;
+        TaskbarItemInfo ??= new TaskbarItemInfo();
+        if (count == 0) { TaskbarItemInfo.Overlay = null; return; }
+
+        var label = count > 99 ? "99+" : count.ToString(CultureInfo.CurrentCulture);
+        var text = new FormattedText(label, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"),
+            label.Length > 1 ? 8 : 11, Brushes.White, VisualTreeHelper.GetDpi(this).PixelsPerDip);
+        var badge = new DrawingGroup();
+        using (var dc = badge.Open())
+        {
+            dc.DrawEllipse(Brushes.Crimson, null, new Point(8, 8), 8, 8);
+            dc.DrawText(text, new Point(8 - text.Width / 2, 8 - text.Height / 2));
+        }
+        TaskbarItemInfo.Overlay = new DrawingImage(badge);
     }
 
     // --- layout ------------------------------------------------------------------------------
@@ -505,7 +538,9 @@ public partial class ShellWindow : Window
 
     private void Settings_Click(object sender, RoutedEventArgs e) => OpenSettings(null);
 
-    private void Accounts_Click(object sender, RoutedEventArgs e) => OpenAccounts(this);
+    // From an account's menu, the window opens on that account.
+    private void Accounts_Click(object sender, RoutedEventArgs e) =>
+        OpenAccounts(this, ((FrameworkElement)sender).DataContext is AccountNode node ? window => window.ViewModel.Select(node.AccountId) : null);
 
     private void About_Click(object sender, RoutedEventArgs e) => Owned(aboutWindows()).ShowDialog();
 
@@ -529,24 +564,25 @@ public partial class ShellWindow : Window
         window.ShowDialog();
     }
 
-    /// <summary>The accounts window; changed accounts restart sync, and a new one's Inbox opens.</summary>
-    private void OpenAccounts(Window owner, Action<AccountsWindow>? begin = null)
+    /// <summary>The accounts window; changed accounts restart sync, and a new one's Inbox opens. True when sync restarted.</summary>
+    private bool OpenAccounts(Window owner, Action<AccountsWindow>? begin = null)
     {
         var window = accountsWindows();
         window.Owner = owner;
         begin?.Invoke(window);
         window.ShowDialog();
-        if (!window.ViewModel.HasChanges) return;
+        if (!window.ViewModel.HasChanges) return false;
         vm.RestartSyncAsync().LogFaults("Restarting sync failed");
         if (window.ViewModel.AddedAccountId is { } added) vm.ShowInbox(added);
+        return true;
     }
 
-    /// <summary>At first run, with no account yet: setting one up, or the full form where the simple setup can't.</summary>
-    private void SetUpFirstAccount()
+    /// <summary>At first run, with no account yet: setting one up, or the full form where the simple setup can't. True when that started sync.</summary>
+    private bool SetUpFirstAccount()
     {
         var result = Owned(setupWindows()).Ask();
         if (result.Outcome == SetupOutcome.SignedIn) vm.ShowInbox(result.Account!.Id);
-        else if (result.Outcome == SetupOutcome.Advanced) OpenAccounts(this, window => window.BeginAdd(result.Account!, result.Password));
+        return result.Outcome == SetupOutcome.Advanced && OpenAccounts(this, window => window.BeginAdd(result.Account!, result.Password));
     }
 }
 
