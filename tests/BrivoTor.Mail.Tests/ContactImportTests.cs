@@ -8,25 +8,27 @@ public class ContactImportTests
         new() { Id = id, Name = name, Addresses = addresses, Source = "file" };
 
     [Fact]
-    public void Incoming_contacts_match_by_id_then_by_address_and_fill_blanks_without_overwriting()
+    public void Incoming_contacts_match_by_id_then_by_source_key_then_by_address_and_fill_blanks_without_overwriting()
     {
         var sam = Person("1", "Sam", "sam@x.com");
         var jo = Person("2", "", "jo@x.com") with { Phone = "555" };
-        Contact[] live = [sam, jo, Person("3", "Kept", "kept@x.com")];
+        Contact[] live = [sam, jo, Person("3", "Kept", "kept@x.com") with { SourceKey = "uid-3" }];
 
         var plan = ContactImport.Plan(live,
         [
             Person("1", "Samuel", "SAM@x.com", "sam@home.org") with { Company = "Acme" },
             Person("other-id", "Jo Bloggs", "jo@x.com") with { Phone = "999" },
             Person("9", "New", " New@X.com "),
+            Person("new-id", "Kept", "kept@work.com") with { SourceKey = "uid-3" },
         ]);
 
         var updated = plan.Update.ToDictionary(c => c.Id);
         Assert.Equal(("Sam", "Acme"), (updated["1"].Name, updated["1"].Company));
         Assert.Equal(["sam@x.com", "sam@home.org"], updated["1"].Addresses);
         Assert.Equal(("Jo Bloggs", "555"), (updated["2"].Name, updated["2"].Phone));
+        Assert.Equal(["kept@x.com", "kept@work.com"], updated["3"].Addresses);
         Assert.Equal(["new@x.com"], Assert.Single(plan.Add).Addresses);
-        Assert.Equal("Added 1, updated 2", plan.Summary);
+        Assert.Equal("Added 1, updated 3", plan.Summary);
     }
 
     [Fact]

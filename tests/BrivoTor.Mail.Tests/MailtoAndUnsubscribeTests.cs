@@ -26,9 +26,10 @@ public class MailtoAndUnsubscribeTests
     [Fact]
     public void Control_characters_never_reach_a_recipient_or_the_subject()
     {
-        var link = MailtoLink.Parse("mailto:a%00b%1B@x.com?subject=%07Hi%0Dthere")!;
+        var link = MailtoLink.Parse("mailto:a%00b%1B@x.com?subject=%07Hi%0Dthere&cc=c%0D%0ABcc:%20d@x.com")!;
 
         Assert.Equal(["ab@x.com"], link.To);
+        Assert.Equal(["c Bcc: d@x.com"], link.Cc);
         Assert.Equal("Hi there", link.Subject);
     }
 

@@ -43,7 +43,8 @@ public class SyncDocumentTests
         var now = new DateTimeOffset(2025, 1, 1, 0, 0, 0, TimeSpan.Zero);
         var far = (now + SyncDocumentCheck.ClockMargin + TimeSpan.FromDays(1)).ToString("o");
         var doc = new SyncDocument { Favorites = new(["a|Inbox"], Meta(far)) };
-        doc.Pins = [new("a", "ok", Meta(now.AddDays(1).ToString("o"))), new("a", "far", Meta(far)), new("a", "bad", Meta("soon"))];
+        doc.Pins = [new("a", "ok", Meta(now.AddHours(1).ToString("o"))), new("a", "days", Meta(now.AddDays(3).ToString("o"))),
+            new("a", "far", Meta(far)), new("a", "bad", Meta("soon"))];
 
         var kept = SyncDocumentCheck.Orderable(doc, now);
 

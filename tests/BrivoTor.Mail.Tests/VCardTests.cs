@@ -26,7 +26,7 @@ public class VCardTests
     public void Quoted_printable_values_are_decoded_by_their_charset_across_soft_line_breaks()
     {
         var text = "BEGIN:VCARD\r\nVERSION:2.1\r\nN;ENCODING=QUOTED-PRINTABLE;CHARSET=ISO-8859-1:M=FCller;J=\r\n=FCrgen\r\n"
-            + "NOTE;ENCODING=QUOTED-PRINTABLE:Caf=C3=A9\r\nEND:VCARD\r\n";
+            + "NOTE;QUOTED-PRINTABLE:Caf=C3=\r\n=A9\r\nEND:VCARD\r\n";
 
         var card = Assert.Single(VCard.Parse(text));
 

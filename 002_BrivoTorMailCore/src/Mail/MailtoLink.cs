@@ -3,7 +3,7 @@ namespace BrivoTor.Mail.Core.Mail;
 /// <summary>A `mailto:` link, taken apart.</summary>
 /// <remarks>
 /// RFC 6068: an address list, then query fields with percent-encoded values. Control characters
-/// are stripped from every decoded field here, and line breaks are taken out of the subject,
+/// are stripped from every decoded field here, and line breaks are taken out of the addresses and the subject,
 /// because dirt in a recipient or subject field would end up in a header.
 /// </remarks>
 public sealed record MailtoLink(IReadOnlyList<string> To, IReadOnlyList<string> Cc, IReadOnlyList<string> Bcc, string Subject, string Body) {
@@ -42,7 +42,7 @@ public sealed record MailtoLink(IReadOnlyList<string> To, IReadOnlyList<string> 
 
     /// <summary>Commas separate recipients; entries left empty are dropped.</summary>
     static IEnumerable<string> Addresses(string list) =>
-        list.Split(',').Select(a => Clean(Decode(a)).Trim()).Where(a => a.Length > 0);
+        list.Split(',').Select(a => Clean(Decode(a)).Replace('\n', ' ').Trim()).Where(a => a.Length > 0);
 
     /// <summary>Percent-decoding only; a `+` stays a plus.</summary>
     static string Decode(string text) => Uri.UnescapeDataString(text);

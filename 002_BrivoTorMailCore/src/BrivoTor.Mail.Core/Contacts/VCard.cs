@@ -359,7 +359,7 @@ public static class VCard
 
     /// <summary>The value with a QUOTED-PRINTABLE transfer encoding undone.</summary>
     private static string Decode(Property p) =>
-        p.Has("ENCODING", "QUOTED-PRINTABLE") ? DecodeQuotedPrintable(p.RawValue, p.Param("CHARSET")) : p.RawValue;
+        p.Has("ENCODING", "QUOTED-PRINTABLE") || p.Has("TYPE", "QUOTED-PRINTABLE") ? DecodeQuotedPrintable(p.RawValue, p.Param("CHARSET")) : p.RawValue;
 
     /// <summary>Splits on <paramref name="separator"/>, leaving escaped separators in place.</summary>
     private static List<string> SplitEscaped(string text, char separator)

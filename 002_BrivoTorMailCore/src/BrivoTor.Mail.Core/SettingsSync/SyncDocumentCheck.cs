@@ -37,7 +37,7 @@ public static class SyncDocumentCheck
     /// How far ahead of this machine's clock a row's Updated stamp may be and still be
     /// honoured, per <see cref="Orderable"/>.
     /// </summary>
-    public static readonly TimeSpan ClockMargin = TimeSpan.FromDays(3653);
+    public static readonly TimeSpan ClockMargin = TimeSpan.FromDays(1);
 
     /// <summary>
     /// Whether the document carries everything the merge relies on being present.

@@ -43,8 +43,8 @@ public static class ContactImport
 
             var id = working.ContainsKey(removed.Id)
                 ? removed.Id
-                : removed.SourceKey is { } key && working.ContainsKey(key)
-                    ? key
+                : removed.SourceKey is { } key && working.Values.FirstOrDefault(c => c.SourceKey == key) is { } keyed
+                    ? keyed.Id
                     : removed.Addresses.Select(address => byAddress.GetValueOrDefault(address))
                                        .FirstOrDefault(id => id is not null);
 
