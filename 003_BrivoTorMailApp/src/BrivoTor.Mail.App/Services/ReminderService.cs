@@ -36,8 +36,8 @@ public sealed class ReminderService(
     /// Reminders whose time has come and that haven't been dismissed — a snooze moves the time past
     /// now, so they drop off this list until then. A reminder whose message is gone is removed rather
     /// than shown, but only once its account is reachable and the message has been missing for a
-    /// margin — the cache is what says the message is missing, and the cache is also what an
-    /// offline machine shows.
+    /// margin, and shown until then — the cache is what says the message is missing, and the cache is
+    /// also what an offline machine shows.
     /// </summary>
     /// <remarks>A message whose identity is a stand-in is never declared missing, and neither is an important reminder's.</remarks>
     public IReadOnlyList<Reminder> Due()
@@ -61,9 +61,11 @@ public sealed class ReminderService(
                             store.Remove(reminder.AccountId, reminder.MessageKey);
                             _missingSince.Remove(id);
                             Log.Info("Reminder cleared: its message has been deleted.");
+                            break;
                         }
                         else { _missingSince.TryAdd(id, now); }
                     }
+                    due.Add(reminder);
                     break;
                 default:
                     _missingSince.Remove(id);
