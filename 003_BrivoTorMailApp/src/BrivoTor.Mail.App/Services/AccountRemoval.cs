@@ -28,7 +28,7 @@ public sealed class AccountRemoval
 
     /// <summary>The account's drafts and outbox messages, which removal discards without sending.</summary>
     public int UnsentCount(string accountId) =>
-        _localMail.List(LocalMailKind.Outbox).Count(m => m.AccountId == accountId);
+        _localMail.List(LocalMailKind.Outbox).Concat(_localMail.List(LocalMailKind.Draft)).Count(m => m.AccountId == accountId);
 
     /// <summary>Why the account can't be removed, or <c>null</c> when it can. This account must stay: sync
     /// syncs with it, and removing it would dismantle sync rather than be undone as a sync change.</summary>

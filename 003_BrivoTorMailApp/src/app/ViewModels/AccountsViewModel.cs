@@ -254,7 +254,7 @@ public sealed partial class AccountsViewModel : ObservableObject
         int unsent = _removal.UnsentCount(account.Id);
         string question = $"Remove {account.EmailAddress}? Its saved password, downloaded mail, pins, reminders and picture permissions are removed from this PC. Nothing on the server is touched.";
         if (unsent > 0)
-            question += $"\n\n{unsent} unsent {(unsent == 1 ? "message" : "messages")} in its Outbox will be deleted too. Send them first, or cancel.";
+            question += $"\n\n{unsent} {(unsent == 1 ? "message" : "messages")} in its Outbox or Drafts, not yet on the server, will be deleted too. Send or save {(unsent == 1 ? "it" : "them")} first, or cancel.";
         if (Dialogs.Show(question, "Remove account", MessageBoxButton.OKCancel,
                 unsent > 0 ? MessageBoxImage.Warning : MessageBoxImage.Question,
                 unsent > 0 ? MessageBoxResult.Cancel : MessageBoxResult.OK) != MessageBoxResult.OK)
