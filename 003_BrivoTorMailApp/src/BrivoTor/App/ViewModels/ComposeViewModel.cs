@@ -293,7 +293,7 @@ public sealed partial class ComposeViewModel(
         if (_saved is null) return true;    // typed before the first save ever ran
         Draft current = await CurrentAsync();
         if (_source == DraftSource.None && !_fromOutbox)
-            return current.Body != _saved.Body;
+            return !SameContent(current with { AccountId = _saved.AccountId, From = _saved.From }, _saved);    // the sender alone is no work
         return !SameContent(current, _saved);
     }
 
