@@ -73,7 +73,8 @@ public sealed partial class UpdateService : ObservableObject
     partial void OnModeChanged(UpdateMode oldValue, UpdateMode newValue)
     {
         _settings.Save(SettingKeys.Updates, _settings.Load<UpdateSettings>(SettingKeys.Updates) with { Mode = newValue });
-        if (_timer.IsEnabled || _manager is null) Schedule(UpdatePolicy.FirstCheckDelay);
+        // The constructor sets Mode before the manager exists; Start schedules the first check.
+        if (_manager is not null) Schedule(UpdatePolicy.FirstCheckDelay);
         Refresh();
     }
 
@@ -116,7 +117,14 @@ public sealed partial class UpdateService : ObservableObject
     }
 
     [RelayCommand(CanExecute = nameof(CanCheck))]
-    public Task CheckAsync(bool userInitiated) => _check ??= RunCheckAsync(userInitiated);
+    public Task CheckAsync(bool userInitiated)
+    {
+        if (_check is { } running) return running;
+        // A check that ends before its first await has already run its finally, so only a running one is kept.
+        var check = RunCheckAsync(userInitiated);
+        if (!check.IsCompleted) _check = check;
+        return check;
+    }
 
     private async Task RunCheckAsync(bool userInitiated)
     {
