@@ -159,7 +159,8 @@ public sealed partial class MessageViewModel : ObservableObject
     {
         if (Message is not { } message) return;
         var flagged = !IsFlagged;
-        actions.SetFlagged([message], flagged);
+        try { actions.SetFlagged([message], flagged); }
+        catch (MailException ex) { Dialogs.Show(ex.Message, "Flag", icon: MessageBoxImage.Warning); return; }
         Message = message with { Flags = flagged ? message.Flags | MessageFlags.Flagged : message.Flags & ~MessageFlags.Flagged };
         IsFlagged = flagged;
     }
