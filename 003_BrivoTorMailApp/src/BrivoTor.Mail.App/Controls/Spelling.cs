@@ -21,10 +21,12 @@ public static class Spelling
 
     private static void OnEnabledChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is not TextBox box || !(bool)e.NewValue) return;
-        SpellCheck.SetIsEnabled(box, true);
-        box.ContextMenu = new ContextMenu();
-        box.ContextMenuOpening += OnOpening;
+        if (d is not TextBox box) return;
+        var on = (bool)e.NewValue;
+        SpellCheck.SetIsEnabled(box, on);
+        box.ContextMenu = on ? new ContextMenu() : null;
+        box.ContextMenuOpening -= OnOpening;
+        if (on) box.ContextMenuOpening += OnOpening;
     }
 
     private static void OnOpening(object sender, ContextMenuEventArgs e)

@@ -47,13 +47,17 @@ public static class Placement
         }
 
         window.WindowStartupLocation = WindowStartupLocation.Manual;
+        // A maximized window's Left and Top are its restored place, so its place on screen is asked for.
+        var origin = main.WindowState == WindowState.Maximized
+            ? PresentationSource.FromVisual(main)!.CompositionTarget.TransformFromDevice.Transform(main.PointToScreen(new Point()))
+            : new Point(main.Left, main.Top);
         window.Left = Clamp(
-            main.Left + ((main.ActualWidth - window.Width) / 2),
+            origin.X + ((main.ActualWidth - window.Width) / 2),
             SystemParameters.VirtualScreenLeft,
             SystemParameters.VirtualScreenWidth,
             window.Width);
         window.Top = Clamp(
-            main.Top + ((main.ActualHeight - window.Height) / 2),
+            origin.Y + ((main.ActualHeight - window.Height) / 2),
             SystemParameters.VirtualScreenTop,
             SystemParameters.VirtualScreenHeight,
             window.Height);

@@ -199,6 +199,8 @@ public sealed partial class AccountSetupViewModel : ObservableObject
                 }
 
                 _found = result.Found ?? result.Suggestion ?? _found;
+                OnPropertyChanged(nameof(IsGmail));
+                OnPropertyChanged(nameof(IsYahoo));
                 if (result.Found is { } published)
                 {
                     await TryAsync(published, email, final: true, progress, cts.Token);
@@ -208,6 +210,8 @@ public sealed partial class AccountSetupViewModel : ObservableObject
                 // Nothing published: try the guessed servers.
                 var guess = await _discovery.GuessAsync(email, progress, cts.Token);
                 _found = guess.Found ?? guess.Suggestion ?? _found;
+                OnPropertyChanged(nameof(IsGmail));
+                OnPropertyChanged(nameof(IsYahoo));
                 if (guess.Found is { } guessed
                     && await TryAsync(guessed, email, final: true, progress, cts.Token))
                     return;

@@ -40,6 +40,12 @@ public sealed partial class SettingsViewModel : ObservableObject
             nameof(PreviewApplies), nameof(Density), nameof(Pinned), nameof(ReadingPane), nameof(ConfirmHoverDelete), nameof(TaskbarBadge),
             nameof(NewMailNotification), nameof(NewMailSound), nameof(Checkboxes), nameof(ActionBar), nameof(PageSize),
             nameof(AlwaysLoadPictures), nameof(InboxTabs), nameof(FlagColumn), nameof(UsageExample));
+        // The lists hold their own on/off states, so they are rebuilt when such a change leaves them showing others.
+        view.PropertyChanged += (_, _) =>
+        {
+            if (!On(HoverButtons).SequenceEqual(view.Settings.HoverActions)
+                || !On(Columns).SequenceEqual(view.Settings.Columns.Select(c => c.Column))) BuildLists();
+        };
         // Everything a custom look's colors and size drive refreshes together: the preview, the contrast note, the list sizes.
         appearance.PropertyChanged += (_, _) =>
         {
@@ -193,6 +199,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private static Color ColorOf(uint rgb) => Color.FromRgb((byte)LookPalette.R(rgb), (byte)LookPalette.G(rgb), (byte)LookPalette.B(rgb));
     private static uint Rgb(Color c) => LookPalette.Pack(c.R, c.G, c.B);
     private void NotifyAll(params string?[] names) { foreach (var n in names) OnPropertyChanged(n); }
+    private static IEnumerable<T> On<T>(ChoiceList<T>? list) => list?.Items.Where(i => i.IsOn).Select(i => i.Value) ?? [];
     public static IReadOnlyList<Option<string>> PresetChoices { get; } = Presets.All.Select(p => new Option<string>(p.Id, p.Name)).ToList();
     /// <summary>The text-size choices.</summary>
     public static IReadOnlyList<Option<TextSize>> TextSizeChoices { get; } =

@@ -238,7 +238,7 @@ public sealed partial class AccountsViewModel : ObservableObject
 
     /// <summary>The account's signatures, as saved names — what the address dialog offers.</summary>
     private List<string> SignatureNames() =>
-        [.. Signatures.Select(s => s.Name.Trim()).Where(n => n.Length > 0).Distinct()];
+        [.. Signatures.Where(s => !string.IsNullOrWhiteSpace(s.Body)).Select(s => s.Name.Trim()).Where(n => n.Length > 0).Distinct()];
 
     [RelayCommand]
     private void Remove()
