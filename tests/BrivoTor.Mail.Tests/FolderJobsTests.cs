@@ -79,6 +79,25 @@ public sealed class FolderJobsTests
     }
 
     [Fact]
+    public async Task MoveWithinTheAccount_KeepsPinAndReminder_AndIntoTrashLeavesOneCopy()
+    {
+        await LiveMail.SeedAsync(User, ("ann@brivotor.test", "Keep"), ("bob@brivotor.test", "Bin"));
+        await using var app = await LiveMail.StartAsync(User);
+        var (account, inbox) = (LiveMail.AccountId(app, User), LiveMail.Messages(app, User, "INBOX"));
+        var keep = MessageKey.Of(inbox.Single(m => m.Subject == "Keep"));
+        var (pins, reminders, transfer) = (app.Get<IPinStore>(), app.Get<IReminderStore>(), app.Get<IMailTransfer>());
+        pins.SetPinned(account, keep, true);
+        reminders.Set(new Reminder(account, keep, DateTimeOffset.UtcNow.AddDays(1), "UTC", "Keep", "ann@brivotor.test"));
+
+        await transfer.MoveAsync([inbox.Single(m => m.Subject == "Keep")], LiveMail.Folder(app, User, "Archive"), new Progress<TransferProgress>(), default);
+        await transfer.MoveAsync([inbox.Single(m => m.Subject == "Bin")], LiveMail.Folder(app, User, "Trash"), new Progress<TransferProgress>(), default);
+
+        Assert.Contains(keep, pins.GetPinned(account));
+        Assert.NotNull(reminders.Get(account, keep));
+        Assert.Single(await LiveMail.OnServerAsync(User, "Trash"), s => s.Envelope.Subject == "Bin");
+    }
+
+    [Fact]
     public async Task Refuse_TargetsThatHoldNoMail_SpecialFolders_AndSeparatorsInNames()
     {
         await LiveMail.SeedAsync(User, ("ann@brivotor.test", "Stays"));

@@ -91,7 +91,7 @@ public sealed class MailTransfer(
 
         MailFolder? trash = isMove && source.Role != FolderRole.Trash
             ? mail.GetFolders().FirstOrDefault(f => f.AccountId == source.AccountId &&
-                                                    f.Role == FolderRole.Trash && f.Selectable)
+                                                    f.Role == FolderRole.Trash && f.Selectable && f.Id != target.Id)
             : null;
         IReadOnlySet<uint> pending = cache.GetPendingUids(source.Id);
         IReadOnlySet<string> pinned = pins.GetPinned(source.AccountId);
@@ -127,8 +127,8 @@ public sealed class MailTransfer(
                     }, CancellationToken.None);
             }, CancellationToken.None);
 
-            // Then out of the source: into the trash where MOVE is advertised, otherwise
-            // flagged as deleted and expunged.
+            // Then out of the source: into the trash where MOVE is advertised, otherwise (or when
+            // the trash is where it was just copied) flagged as deleted and expunged.
             await sessions.WithClientAsync(source.AccountId, async client =>
             {
                 IMailFolder folder = await client.GetFolderAsync(source.Path, CancellationToken.None);
@@ -153,13 +153,14 @@ public sealed class MailTransfer(
 
             cache.RemoveMessages(source.Id, [m.Uid]);
             string key = MessageKey.Of(m);
-            if (pinned.Contains(key))
+            // Within one account the pin and the reminder already stand under its key.
+            if (pinned.Contains(key) && source.AccountId != target.AccountId)
             {
                 pins.SetPinned(target.AccountId, key, true);
                 pins.SetPinned(source.AccountId, key, false);
             }
             Reminder? reminder = reminders.Get(source.AccountId, key);
-            if (reminder is not null)
+            if (reminder is not null && source.AccountId != target.AccountId)
             {
                 reminders.Set(reminder with { AccountId = target.AccountId });
                 reminders.Remove(source.AccountId, key);
