@@ -1,6 +1,8 @@
 using BrivoTor.Mail.Core.Mail;
 using BrivoTor.Mail.Core.Sync;
+using BrivoTor.Mail.Imap;
 using MailKit;
+using MailKit.Net.Imap;
 using MimeKit;
 using MailFolder = BrivoTor.Mail.Core.Mail.MailFolder;
 using MessageFlags = BrivoTor.Mail.Core.Mail.MessageFlags;
@@ -99,6 +101,70 @@ public class SyncTests
 
         await Until(() => Projects() is { MessageCount: 2 });
         Assert.Equal(["New one", "New two"], app.Get<IMailCache>().GetMessages(Projects()!, MessageSortField.Subject, false).Select(m => m.Subject));
+    }
+
+    /// <summary>sync1's inbox emptied and given this many messages, and an empty Projects folder, each with its row in
+    /// the app's cache, and a FolderSynchronizer to sync them on the test's own connection.</summary>
+    static async Task<(FolderSynchronizer Folders, IMailFolder Projects, ISyncCache Cache, IReadOnlyDictionary<string, long> Ids)> FoldersAsync(
+        TestApp app, ImapClient server, int inInbox)
+    {
+        await TestServers.ResetAsync("sync1");
+        for (int i = 0; i < inInbox; i++) await Append(server.Inbox, Mail($"Mail {i}"));
+        var projects = await server.GetFolder(server.PersonalNamespaces[0]).CreateAsync("Projects", true);
+        var cache = app.Get<ISyncCache>();
+        return (new FolderSynchronizer(cache), projects, cache, cache.ReplaceFolders("sync1", [new("INBOX", "Inbox", null, FolderRole.Inbox), new("Projects", "Projects", null, null)]));
+    }
+
+    [Fact]
+    public async Task A_folder_left_half_synced_is_finished_when_opened_again_after_another_folder()
+    {
+        await using var app = new TestApp();
+        using var server = await TestServers.ConnectAsync("sync1");
+        var (folders, projects, cache, ids) = await FoldersAsync(app, server, 60);
+        int batches = 0;
+
+        Assert.False(await folders.SyncAsync(server.Inbox, ids["INBOX"], () => { }, null, false, null, () => batches++ > 0, default));
+        Assert.True(await folders.SyncAsync(projects, ids["Projects"], () => { }, null, false, null, () => false, default));
+        Assert.True(await folders.SyncAsync(server.Inbox, ids["INBOX"], () => { }, null, false, null, () => false, default));
+        Assert.Equal(60, cache.GetFlags(ids["INBOX"]).Count);
+    }
+
+    [Fact]
+    public async Task A_folder_whose_UIDNEXT_fell_is_synced_anew()
+    {
+        await using var app = new TestApp();
+        using var server = await TestServers.ConnectAsync("sync1");
+        var (folders, _, cache, ids) = await FoldersAsync(app, server, 2);
+        Assert.True(await folders.SyncAsync(server.Inbox, ids["INBOX"], () => { }, null, false, null, () => false, default));
+        // The saved UIDNEXT above the server's, as after the server numbered the folder again from a lower start.
+        cache.SaveSyncState(ids["INBOX"], cache.GetSyncState(ids["INBOX"]) with { UidNext = 100 });
+        await server.Inbox.OpenAsync(FolderAccess.ReadWrite);
+        await server.Inbox.AddFlagsAsync(0, MailKit.MessageFlags.Deleted, true);
+        await server.Inbox.ExpungeAsync();
+
+        Assert.True(await folders.SyncAsync(server.Inbox, ids["INBOX"], () => { }, null, false, null, () => false, default));
+        Assert.Equal(1, cache.GetFlags(ids["INBOX"]).Count);
+    }
+
+    [Fact]
+    public async Task The_first_pass_reports_no_mail_as_new_but_what_arrives_later_it_does()
+    {
+        await TestServers.ResetAsync("sync2");
+        using (var server = await TestServers.ConnectAsync("sync2"))
+            await Append(server.Inbox, Mail("Already there"));
+        await using var app = new TestApp();
+        app.AddAccount("sync2");
+        var arrived = new List<NewMessage>();
+        var sync = app.Get<ISyncEngine>();
+        sync.InboxMailArrived += (_, messages) => { lock (arrived) arrived.AddRange(messages); };
+        await sync.RestartAsync();
+        await Until(() => Folder(app, FolderRole.Inbox) is { } inbox && app.Get<ISyncCache>().GetSyncState(inbox.Id).UidNext is not null);
+
+        using (var server = await TestServers.ConnectAsync("sync2"))
+            await Append(server.Inbox, Mail("Later"));
+
+        await Until(() => { lock (arrived) return arrived.Count > 0; });
+        Assert.Equal(["Later"], arrived.Select(m => m.Subject));
     }
 
     /// <summary>An app syncing sync2, whose inbox holds one unread message, once the first pass is over and it idles.</summary>

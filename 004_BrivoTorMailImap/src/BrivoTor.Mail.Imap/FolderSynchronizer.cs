@@ -79,18 +79,22 @@ internal sealed class FolderSynchronizer
         Action<IReadOnlyList<NewMessage>>? onArrived, bool categorize,
         Action<string>? report, Func<bool> shouldPause, CancellationToken ct)
     {
+        await folder.OpenAsync(FolderAccess.ReadOnly, ct);
+
         // What last time's truncated sync owed and never got to. The debt is
         // settled before the sync trusts a single byte of the old,
-        // incomplete cache.
+        // incomplete cache. Owed under a numbering the server has since
+        // dropped, none of it is fetched: the cache is marked as filled under
+        // that numbering, so the check below discards it.
         if (_unfinished.TryGetValue(folderId, out Unfinished? unfinished))
         {
             _unfinished.Remove(folderId);
-            if (!await ResumeAsync(folder, folderId, folder.Name, unfinished,
-                                   onProgress, onArrived, report, shouldPause, ct))
+            if (unfinished.Server.UidValidity is uint owed && owed != folder.UidValidity)
+                _cache.SaveUidValidity(folderId, owed);
+            else if (!await ResumeAsync(folder, folderId, folder.Name, unfinished,
+                                        onProgress, onArrived, report, shouldPause, ct))
                 return false;
         }
-
-        await folder.OpenAsync(FolderAccess.ReadOnly, ct);
 
         uint? previous = _cache.GetSyncState(folderId)?.UidNext;
 
@@ -108,7 +112,7 @@ internal sealed class FolderSynchronizer
 
         // A folder is its naming along with its contents: when either changed,
         // nothing the cache holds can be matched to the server by number.
-        if (renamed || _cache.IsStale(folderId, folder.UidValidity))
+        if (differs || _cache.IsStale(folderId, folder.UidValidity))
         {
             report?.Invoke(renamed
                 ? $"{folder.Name}: the server's path for this folder changed "
@@ -129,9 +133,9 @@ internal sealed class FolderSynchronizer
             _cache.SetProviderPath(folderId, imap2.FullName);
         }
 
-        // When the numbering changed, only the UIDs above the saved UIDNEXT
-        // are asked for; otherwise (a discarded cache included) the full UID
-        // list catches deletions and finds what the cache is missing.
+        // A changed numbering discarded the cache above and left no saved
+        // UIDNEXT, so the full UID list catches deletions and finds what the
+        // cache is missing.
         List<uint> remaining;
         if (differs && previous is not null)
         {
@@ -170,10 +174,14 @@ internal sealed class FolderSynchronizer
             remaining = [.. plan.Added];  // newest first — the part people look at first
         }
 
+        // Only a cache that has held the folder before (its UIDVALIDITY kept)
+        // hears of arrivals: the first pass, or the one after a discard,
+        // brings what was already there.
         if (!await FetchNewAsync(folder, folderId, folder.Name,
             new Unfinished(
                 new FolderSyncState(folder.UidValidity, folder.UidNext?.Id, folder.HighestModSeq, folder.Count),
-                remaining, (folder.Attributes & (FolderAttributes.All | FolderAttributes.Flagged)) == 0),
+                remaining, _cache.GetSyncState(folderId)?.UidValidity is not null
+                    && (folder.Attributes & (FolderAttributes.All | FolderAttributes.Flagged)) == 0),
             onProgress, onArrived, report, shouldPause, ct))
             return false;
 
