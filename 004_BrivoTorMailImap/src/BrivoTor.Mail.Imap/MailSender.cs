@@ -77,7 +77,8 @@ public sealed class MailSender : IMailSender
             smtp = await MailConnection.ConnectAsync(new SmtpClient(), account.Smtp,
                 account.SmtpLogin, secret, ct);
 
-            await smtp.SendAsync(message, ct);
+            try { await smtp.SendAsync(message, ct); }
+            catch { smtp.Dispose(); throw; }
         }
         catch (Exception ex) when (ex is not OperationCanceledException and not BrivoTor.Mail.Core.Mail.MailException)
         {

@@ -37,6 +37,7 @@ public sealed class SettingsSyncer : IDisposable
 
     private readonly ImapSessions _sessions;
     private readonly IUserDataSync _data;
+    private readonly IUserDataChanges _changes;
     private readonly IAccountStore _accounts;
     private readonly IReachability _reachability;
     private readonly TimeProvider _clock;
@@ -57,6 +58,7 @@ public sealed class SettingsSyncer : IDisposable
     // What was seen last, and what was parsed so far. A folder whose status triple matches needs
     // nothing fetched, so the periodic check is one STATUS.
     private bool _dirty;
+    private int _changeCount;                                   // local changes so far, so a write knows whether one came in meanwhile
     private bool _rerun;
     private DateTimeOffset? _lastSync;
     private string? _cacheAccount;
@@ -71,6 +73,7 @@ public sealed class SettingsSyncer : IDisposable
     {
         _sessions = sessions;
         _data = data;
+        _changes = changes;
         _accounts = accounts;
         _reachability = reachability;
         _clock = clock;
@@ -192,6 +195,7 @@ public sealed class SettingsSyncer : IDisposable
         {
             if (_accountId is null) return;
             _dirty = true;
+            _changeCount++;
             _write?.Change(WriteDebounce, Timeout.InfiniteTimeSpan);
         }
     }
@@ -279,6 +283,8 @@ public sealed class SettingsSyncer : IDisposable
             if (write)
             {
                 var written = _clock.GetUtcNow();
+                int changeCount;
+                lock (_lock) changeCount = _changeCount;
                 var wire = SyncTranslation.ToWire(_data.Export(_machine, written), map);
                 var message = SyncMessage.Build(_productName, account.EmailAddress, wire);
 
@@ -286,7 +292,7 @@ public sealed class SettingsSyncer : IDisposable
                     client => WriteAsync(client, message, scan, token), token);
 
                 _lastWritten = written;
-                _dirty = false;
+                lock (_lock) if (_changeCount == changeCount) _dirty = false;   // a change made during the upload is still owed
             }
 
             _lastSync = _clock.GetUtcNow();
@@ -407,7 +413,9 @@ public sealed class SettingsSyncer : IDisposable
 
     public void Dispose()
     {
+        _changes.Changed -= OnDataChanged;
+        _reachability.Changed -= OnReachabilityChanged;
         lock (_lock) StopInsideLock();
-        _gate.Dispose();
+        if (_gate.Wait(0)) _gate.Dispose();                     // a check still running releases it when it ends
     }
 }

@@ -22,6 +22,7 @@ public sealed class OutboxSender : IOutboxSender, IDisposable
 
     private BrivoTor.Mail.Core.Sync.ISyncEngine _sync;
     private Timer? _timer;
+    private Action? _onReachability;
 
     /// <summary>A queued message was not accepted for sending; the row keeps it with the error.</summary>
     public event Action<string, string>? Refused;
@@ -42,7 +43,8 @@ public sealed class OutboxSender : IOutboxSender, IDisposable
 
     public void Start()
     {
-        _reachability.Changed += () => _ = FlushAsync(refusedToo: true);
+        _onReachability = () => _ = FlushAsync(refusedToo: true);
+        _reachability.Changed += _onReachability;
         _timer = new Timer(_ => _ = FlushAsync(refusedToo: false), null, RetryInterval, RetryInterval);
         _ = FlushAsync(refusedToo: true);
     }
@@ -69,6 +71,7 @@ public sealed class OutboxSender : IOutboxSender, IDisposable
 
     public void Dispose()
     {
+        _reachability.Changed -= _onReachability;
         _timer?.Dispose();
         _running.Wait(ExitGrace);
     }
