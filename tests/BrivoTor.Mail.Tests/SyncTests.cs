@@ -137,7 +137,8 @@ public class SyncTests
         var (folders, _, cache, ids) = await FoldersAsync(app, server, 2);
         Assert.True(await folders.SyncAsync(server.Inbox, ids["INBOX"], () => { }, null, false, null, () => false, default));
         // The saved UIDNEXT above the server's, as after the server numbered the folder again from a lower start.
-        cache.SaveSyncState(ids["INBOX"], cache.GetSyncState(ids["INBOX"]) with { UidNext = 100 });
+        var synced = cache.GetSyncState(ids["INBOX"]);
+        cache.SaveSyncState(ids["INBOX"], synced with { UidNext = synced.UidNext + 100 });
         await server.Inbox.OpenAsync(FolderAccess.ReadWrite);
         await server.Inbox.AddFlagsAsync(0, MailKit.MessageFlags.Deleted, true);
         await server.Inbox.ExpungeAsync();
