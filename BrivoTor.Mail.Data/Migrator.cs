@@ -23,10 +23,10 @@ internal static class Migrator
 		{
 			throw new InvalidOperationException($"{database} database is at schema version {current}; this build carries {scripts[0].Version} to {scripts[^1].Version}.");
 		}
-		foreach (var (version, sql) in scripts.Where(s => s.Version > current))
+		foreach (var (version, resource) in scripts.Where(s => s.Version > current))
 		{
 			using var t = connection.BeginTransaction();
-			connection.Execute(Read(sql), transaction: t);
+			connection.Execute(Read(resource), transaction: t);
 			connection.Execute($"PRAGMA user_version = {version}", transaction: t);
 			t.Commit();
 		}
@@ -43,16 +43,16 @@ internal static class Migrator
 		return Fit(probe.ExecuteScalar<int>("PRAGMA user_version"), Scripts(database).ToList());
 	}
 
-	private static SchemaFit Fit(int current, List<(int Version, string Sql)> scripts)
+	private static SchemaFit Fit(int current, List<(int Version, string Resource)> scripts)
 		=> current == 0 || (current >= scripts[0].Version && current <= scripts[^1].Version) ? SchemaFit.Usable
 		: current < scripts[0].Version ? SchemaFit.Older : SchemaFit.Newer;
 
-	internal static IEnumerable<(int Version, string Sql)> Scripts(string database)
+	internal static IEnumerable<(int Version, string Resource)> Scripts(string database)
 	{
 		var prefix = "Migrations/" + database + "/";
 		return Assembly.GetExecutingAssembly().GetManifestResourceNames()
 			.Where(n => n.StartsWith(prefix, StringComparison.Ordinal))
-			.Select(n => (Version: int.Parse(n[prefix.Length..].Split('_')[0]), Sql: n))
+			.Select(n => (Version: int.Parse(n[prefix.Length..].Split('_')[0]), Resource: n))
 			.OrderBy(s => s.Version);
 	}
 
