@@ -7,12 +7,12 @@ namespace BrivoTor.Mail.Data;
 // The local mail cache, kept in a file of its own apart from the user's own data.
 public sealed class CacheDatabase : SqliteDatabase
 {
-    private const string Journal = "PRAGMA synchronous = NORMAL";
+    private const string Synchronous = "PRAGMA synchronous = NORMAL";
 
     // Whether `path` holds a mail cache this version can use.
     public static SchemaFit Fit(string path) => Migrator.Fit(path, "Cache");
 
-    public CacheDatabase(string path) : base(path, "Cache", Journal)
+    public CacheDatabase(string path) : base(path, "Cache", Synchronous)
     {
         // The journal mode belongs to the file rather than to a connection, so it is set once, up front.
         // WAL, because reading a thread must not wait on the sync writing the next page of it.
