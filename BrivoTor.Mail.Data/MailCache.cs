@@ -79,7 +79,7 @@ public sealed class MailCache : IMailCache, ISyncCache, IKnownSenders
 
         // Unread only, honouring the keep-list: uids in it stay listed even once they are read.
         var keepList = unreadOnly && keepUids is { Count: > 0 } ? keepUids.Select(u => (long)u).ToList() : null;
-        var unreadOnlySql = !unreadOnly ? "" : keepList is null ? " AND (flags & 1) = 0" : " AND ((flags & 1) = 0 OR uid IN @keep)";
+        var filterSql = !unreadOnly ? "" : keepList is null ? " AND (flags & 1) = 0" : " AND ((flags & 1) = 0 OR uid IN @keep)";
 
         var parameters = new DynamicParameters(new { folder.Id, limit = limit ?? -1, offset });
         if (keepList is not null)
@@ -87,13 +87,13 @@ public sealed class MailCache : IMailCache, ISyncCache, IKnownSenders
 
         if (category is { } c)
         {
-            unreadOnlySql += " AND coalesce(category, 0) = @category";
+            filterSql += " AND coalesce(category, 0) = @category";
             parameters.Add("category", (int)c);
         }
 
         using var connection = db.Open();
         return [.. connection.Query<MessageRow>($"""
-            SELECT * FROM messages WHERE folder_id = @Id{unreadOnlySql} ORDER BY {order} {direction}, date_unix DESC LIMIT @limit OFFSET @offset
+            SELECT * FROM messages WHERE folder_id = @Id{filterSql} ORDER BY {order} {direction}, date_unix DESC LIMIT @limit OFFSET @offset
             """, parameters).Select(r => r.ToSummary())];
     }
 
