@@ -5,7 +5,7 @@ using BrivoTor.Mail.Core.SettingsSync;
 
 namespace BrivoTor.Mail.Data;
 
-public sealed class PinStore : global::BrivoTor.Mail.Core.Mail.IPinStore
+public sealed class PinStore : IPinStore
 {
 	private readonly UserDatabase _db;
 

@@ -5,7 +5,7 @@ using BrivoTor.Mail.Core.SettingsSync;
 
 namespace BrivoTor.Mail.Data;
 
-public sealed class PrimarySenderStore : global::BrivoTor.Mail.Core.Mail.IPrimarySenderStore
+public sealed class PrimarySenderStore : IPrimarySenderStore
 {
 	private readonly UserDatabase _db;
 

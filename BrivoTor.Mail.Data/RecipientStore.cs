@@ -5,7 +5,7 @@ using BrivoTor.Mail.Core.SettingsSync;
 
 namespace BrivoTor.Mail.Data;
 
-public sealed class RecipientStore(UserDatabase db, TimeProvider clock) : global::BrivoTor.Mail.Core.Mail.IRecipientStore, global::BrivoTor.Mail.Core.Mail.IAddressSuggestions
+public sealed class RecipientStore(UserDatabase db, TimeProvider clock) : IRecipientStore, IAddressSuggestions
 {
 	/// <summary>How long an address stays a suggestion after its last send; older rows are tombstoned on
 	/// the next send.</summary>
