@@ -91,9 +91,8 @@ public static class DatabaseBackups
         }
         // The restored copy leaves the local mail out, like every daily copy; the damaged file and its
         // companions are kept aside under the "damaged" name.
-        string restoreAside;
         using (var connection = Connect(restoringPath, SqliteOpenMode.ReadWrite)) { LeaveOutMail(connection); }
-        restoreAside = AsideName(path, "damaged", clock);
+        var restoreAside = AsideName(path, "damaged", clock);
         MoveCompanions(path, restoreAside);
         if (File.Exists(path)) { File.Replace(restoringPath, path, restoreAside); }
         else { File.Move(restoringPath, path); }
