@@ -76,7 +76,7 @@ public sealed class UserDataSync(UserDatabase db) : IUserDataSync
             Upsert(connection, tx, "reminders", "(account_id, message_key)",
                 "account_id, message_key, due_utc, time_zone, subject, sender, important, note", "@Account, @MessageKey, @Due, @TimeZone, @Subject, @Sender, @Important, @Note",
                 "due_utc = excluded.due_utc, time_zone = excluded.time_zone, subject = excluded.subject, sender = excluded.sender, important = excluded.important, note = excluded.note",
-                new { reminder.Account, reminder.MessageKey, Due = reminder.Due, reminder.TimeZone, reminder.Subject, reminder.Sender, Important = reminder.Important ? 1 : 0, reminder.Note }, reminder.Meta);
+                new { reminder.Account, reminder.MessageKey, reminder.Due, reminder.TimeZone, reminder.Subject, reminder.Sender, Important = reminder.Important ? 1 : 0, reminder.Note }, reminder.Meta);
             changed |= UserDataKinds.Reminders;
             observed.Add(reminder.Meta.Updated);
         }
@@ -105,7 +105,7 @@ public sealed class UserDataSync(UserDatabase db) : IUserDataSync
                 send_count = CASE WHEN deleted = 1 THEN excluded.send_count ELSE MAX(send_count, excluded.send_count) END,
                 last_sent_utc = CASE WHEN deleted = 1 THEN excluded.last_sent_utc ELSE MAX(last_sent_utc, excluded.last_sent_utc) END
                 """,
-                new { recipient.Address, recipient.Name, recipient.SendCount, LastSent = recipient.LastSent }, recipient.Meta);
+                new { recipient.Address, recipient.Name, recipient.SendCount, recipient.LastSent }, recipient.Meta);
             changed |= UserDataKinds.Recipients;
             observed.Add(recipient.Meta.Updated);
         }
