@@ -38,7 +38,9 @@ public sealed class SendingTests
         var subject = SearchQuery.SubjectContains("Lunch?");
         await LiveMail.UntilAsync(async () => await CountAsync("send2", "INBOX", subject) == 1, "the message in send2's inbox");
         await LiveMail.UntilAsync(async () => await CountAsync("send1", "Sent", subject) == 1, "the copy in Sent");
-        Assert.Empty(app.Get<ILocalMail>().List(LocalMailKind.Outbox).Concat(app.Get<ILocalMail>().List(LocalMailKind.Sent)));
+        var local = app.Get<ILocalMail>();
+        await LiveMail.UntilAsync(() => Task.FromResult(!local.List(LocalMailKind.Outbox).Concat(local.List(LocalMailKind.Sent)).Any()),
+            "the local copies to go once filed");
         Assert.Contains(TestServers.Address("send2"), app.Get<IRecipientStore>().Addresses());
     }
 
