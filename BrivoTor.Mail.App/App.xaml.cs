@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -104,9 +103,9 @@ public partial class App : Application
             .AddSingleton<IRemoteContentStore, RemoteContentStore>()
             .AddSingleton<IPinStore, PinStore>()
             .AddSingleton<IContactStore, ContactStore>()
-            .AddSingleton<IAddressSuggestions>(_ => new AddressSuggestionSources(new IAddressSuggestions[]
+            .AddSingleton<IAddressSuggestions>(sp => new AddressSuggestionSources(new IAddressSuggestions[]
             {
-                _.GetRequiredService<IContactStore>(), _.GetRequiredService<IRecipientStore>()
+                sp.GetRequiredService<IContactStore>(), sp.GetRequiredService<IRecipientStore>()
             }))
             .AddSingleton<Reachability>()
             .AddSingleton<IReachability>(sp => sp.GetRequiredService<Reachability>())
@@ -235,12 +234,12 @@ public partial class App : Application
 
         _services.GetRequiredService<AppearanceState>().Apply();
 
-        var cacheNow = _services.GetRequiredService<ISyncCache>();
+        var syncCache = _services.GetRequiredService<ISyncCache>();
         _dailyChores = new Timer(_ =>
         {
             try
             {
-                cacheNow.DeleteBodiesViewedBefore(DateTimeOffset.UtcNow.AddDays(-30));
+                syncCache.DeleteBodiesViewedBefore(DateTimeOffset.UtcNow.AddDays(-30));
             }
             catch (Exception ex)
             {
@@ -277,7 +276,7 @@ public partial class App : Application
         _services.GetRequiredService<NewMailAlerts>().Start();
         _services.GetRequiredService<Prefetcher>().Start();
         var outbox = _services.GetRequiredService<IOutboxSender>();
-        outbox.Failed += _ => Log.Error("Sending from the Outbox failed", _);
+        outbox.Failed += ex => Log.Error("Sending from the Outbox failed", ex);
         outbox.Start();
         updates.Start();
         _services.GetRequiredService<SettingsSyncService>().Start();
