@@ -93,7 +93,7 @@ public sealed partial class MessageBodyView : Border
     /// </summary>
     private async void OnContextMenuRequested(object? sender, CoreWebView2ContextMenuRequestedEventArgs e)
     {
-        var deferral = false;
+        var trimmed = false;
         try
         {
             var kept = e.MenuItems
@@ -105,7 +105,7 @@ public sealed partial class MessageBodyView : Border
             {
                 e.MenuItems.Add(item);
             }
-            deferral = true;
+            trimmed = true;
 
             var environment = _web.CoreWebView2!.Environment;
             if (_viewSource is null)
@@ -119,7 +119,7 @@ public sealed partial class MessageBodyView : Border
                 {
                     if (_picture is { } picture)
                     {
-                        Tasks.LogFaults(AttachmentFiles.SavePictureAsync(picture.Item1, picture.Item2),
+                        Tasks.LogFaults(AttachmentFiles.SavePictureAsync(picture.ContentType, picture.Bytes),
                             "Saving a picture failed");
                     }
                     else if (_remotePicture is { } remote)
@@ -169,7 +169,7 @@ public sealed partial class MessageBodyView : Border
         {
             Log.Error("The right-click menu failed", ex);
             /// Only while the page's menu is still untouched is it dropped.
-            if (!deferral) e.Handled = true;
+            if (!trimmed) e.Handled = true;
         }
     }
 
@@ -358,7 +358,7 @@ public sealed partial class MessageBodyView : Border
     /// only once.
     /// </summary>
     private bool _renderQueued;
-    private (string, byte[])? _picture;
+    private (string ContentType, byte[] Bytes)? _picture;
     private Uri? _remotePicture;
 
     public MessageBodyView()
