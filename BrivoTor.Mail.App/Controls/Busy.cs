@@ -6,7 +6,7 @@ namespace BrivoTor.Mail.App.Controls;
 /// Disables a whole region of a screen while an operation runs over it.
 ///
 /// The actual form — scrim, spinner, the window frame kept live — is the
-/// BusyOverlay in Theme.xaml: written once, so the boot screens that need
+/// BusyOverlay in App.xaml: written once, so the boot screens that need
 /// it before any view model exists and the screens that get it through
 /// binding can't drift apart.
 /// </summary>

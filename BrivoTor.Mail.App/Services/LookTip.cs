@@ -8,7 +8,7 @@ using BrivoTor.Mail.Core.Settings;
 
 namespace BrivoTor.Mail.App.Services;
 
-/// <summary>The Back Office's first words — one small, skippable offer to tidy things up.</summary>
+/// <summary>The look tip — one small, skippable offer to choose a look in Settings.</summary>
 public sealed partial class LookTip : ObservableObject
 {
     private readonly ISettingsStore _settings;
@@ -35,7 +35,7 @@ public sealed partial class LookTip : ObservableObject
 
     [ObservableProperty] public partial bool IsShowing { get; private set; }
 
-    /// <summary>The app's job is done — open the sign machine and set up the email.</summary>
+    /// <summary>"Choose a look" was clicked — open Settings where the look is chosen.</summary>
     public event Action? OpenRequested;
 
     /// <summary>
