@@ -56,7 +56,7 @@ public partial class MoreSpaceWindow : Window
 
     private void Step(int by)
     {
-        Gigabytes = Math.Clamp(Gigabytes + by, 1, 50);
+        Gigabytes = Math.Clamp(Gigabytes + by, 1, MoreSpaceRule.MaxGigabytes);
         Refresh();
     }
 
@@ -68,7 +68,7 @@ public partial class MoreSpaceWindow : Window
         var culture = System.Globalization.CultureInfo.CurrentCulture;
         Amount.Text = $"{Gigabytes} GB";
         LessButton.IsEnabled = Gigabytes > 1;
-        MoreButton.IsEnabled = Gigabytes < 50;
+        MoreButton.IsEnabled = Gigabytes < MoreSpaceRule.MaxGigabytes;
         SpaceLine.Text = "Space: "
             + ByteSizeConverter.Format(storage.Limit, culture) + " → "
             + ByteSizeConverter.Format(MoreSpaceRule.NewStorageLimit(storage, Gigabytes), culture);
