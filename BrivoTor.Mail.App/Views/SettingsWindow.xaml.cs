@@ -33,7 +33,7 @@ public partial class SettingsWindow : Window
     {
         Sections.SelectedItem = Sections.Items.OfType<ListBoxItem>()
             .FirstOrDefault(i => (string)i.Content == name)
-            ?? (object)Sections.Items[0]; // Default to Appearance.
+            ?? Sections.Items[0]; // Default to Appearance.
     }
 
     private void Sections_SelectionChanged(object sender, SelectionChangedEventArgs e)
