@@ -102,7 +102,7 @@ public partial class ContactPickerDialog : Window
     // which is what the size of the row is asking for.
     private void Row_Click(object sender, MouseButtonEventArgs e)
     {
-        if (sender is System.Windows.Controls.ListBoxItem { DataContext: PickRow row } item)
+        if (sender is System.Windows.Controls.ListBoxItem { DataContext: PickRow row })
         {
             row.IsChecked = !row.IsChecked;
         }
