@@ -119,12 +119,12 @@ public partial class ComposeWindow : Window
 	{
 		try
 		{
-			var handled = !GiveBack();
-			if (handled)
+			var keepAsDraft = !GiveBack();
+			if (keepAsDraft)
 			{
-				handled = await _vm.HasUnsavedChangesAsync();
+				keepAsDraft = await _vm.HasUnsavedChangesAsync();
 			}
-			if (handled)
+			if (keepAsDraft)
 			{
 				await _vm.SaveDraftLocallyAsync();
 			}
