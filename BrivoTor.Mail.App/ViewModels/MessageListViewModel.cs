@@ -849,7 +849,7 @@ public sealed partial class MessageListViewModel : ObservableObject
             var held = 0;
             // A put-back row always comes in, as does an appended one outside the pinned group.
             CollectionMerge.MergeFrom(_rows, loaded, r => r.Message.Id, HoldNewRows
-                ? (MessageRow r, bool isAppend) => { if (IsPutBack(r) || isAppend && r.Group != "Pinned") return true; held++; return false; }
+                ? (MessageRow r, bool isAppend) => { if (IsPutBack(r) || isAppend && r.Group != MessageRow.PinnedGroup) return true; held++; return false; }
                 : null);
             HeldNotice = held > 0 ? $"{held:N0} new" : null;
             RestoreSelection(selectedId);
