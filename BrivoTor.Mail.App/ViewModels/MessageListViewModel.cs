@@ -441,7 +441,7 @@ public sealed partial class MessageListViewModel : ObservableObject
         SearchText = "";
         Selected = null;
         _limit = ChunkSize;
-        Page = folder is not null && _lastSelected.TryGetValue(folder.Id, out var last2) ? last2.Page : 1;
+        Page = folder is not null && _lastSelected.TryGetValue(folder.Id, out var remembered) ? remembered.Page : 1;
         NotifyPaging();
         Reload(rebuild: true);
     }
@@ -910,8 +910,7 @@ public sealed partial class MessageListViewModel : ObservableObject
             var folder = folders[m.FolderId];
             var key = MessageKey.Of(m);
             var pinned = pins.TryGetValue(folder.AccountId, out var set) ? set : pins[folder.AccountId] = _pins.GetPinned(folder.AccountId);
-            string? context;
-            context = !showFolder ? null
+            string? context = !showFolder ? null
                 : accountAddresses is { Count: > 1 } && accountAddresses.TryGetValue(folder.AccountId, out var address) && address != ""
                     ? $"{folder.Name} · {address}"
                     : folder.Name;
