@@ -83,9 +83,8 @@ public sealed partial class ComposeViewModel(
     [ObservableProperty] private Sender? from;
 
     partial void OnFromChanged(Sender? value) {
-        Signature none = NoSignature;
         IReadOnlyList<Signature> signatures = value?.Account.Signatures ?? [];
-        SignatureChoices = [none, .. signatures];
+        SignatureChoices = [NoSignature, .. signatures];
         if (!_loading)
             SelectedSignature = (value is null ? null : Senders.SignatureOf(value.Account, value.Address)) ?? NoSignature;
     }
@@ -202,8 +201,7 @@ public sealed partial class ComposeViewModel(
         string wanted = draft.Body.Replace("\r\n", "\n");
         if (draft.IsHtml) await LoadEditorAsync(draft.Body);
         if (draft.IsHtml) wanted = await Editor!.GetTextAsync();    // what a plain reader sees today
-        string text = wanted;
-        _signature = sending?.Account.Signatures.FirstOrDefault(s => text.Contains(s.Body, StringComparison.Ordinal))?.Body ?? "";
+        _signature = sending?.Account.Signatures.FirstOrDefault(s => wanted.Contains(s.Body, StringComparison.Ordinal))?.Body ?? "";
         // The plain body carries the signature as its own text, so it needs the same marking.
         if (!draft.IsHtml) await LoadEditorAsync(PlainAsHtml(wanted));
         SelectedSignature = SignatureChoices.FirstOrDefault(s => s.Body == _signature) ?? NoSignature;
