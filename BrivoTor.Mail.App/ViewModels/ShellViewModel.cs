@@ -38,7 +38,7 @@ public sealed partial class ShellViewModel : ObservableObject
     private readonly IMailActions _actions;
     private readonly ILocalMail _localMail;
     private readonly IMailCache _mail;
-    private readonly ReminderScheduler _reminders;
+    private readonly ReminderScheduler _scheduler;
     private readonly SettingsSyncService _settingsSync;
     private readonly ConnectionDetails _details;
     private string? _importantAccount, _notice;
@@ -168,7 +168,7 @@ public sealed partial class ShellViewModel : ObservableObject
         };
         _settingsSync = settingsSync;
         _mail = mail;
-        _reminders = scheduler;
+        _scheduler = scheduler;
         _actions = actions;
 
         _headers = headers;
@@ -549,7 +549,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     private void OnDueChanged()
     {
-        var due = _reminders.Due.Where(r => r.Important).OrderBy(r => r.Due).ToList();
+        var due = _scheduler.Due.Where(r => r.Important).OrderBy(r => r.Due).ToList();
         _importantAccount = due.FirstOrDefault()?.AccountId;
         ImportantDueText = due.Count switch
         {
@@ -564,7 +564,7 @@ public sealed partial class ShellViewModel : ObservableObject
     private void ShowImportantReminders()
     {
         // One account gets its Due folder. More than one gets everyone's.
-        bool several = _reminders.Due.Where(r => r.Important).Select(r => r.AccountId).Distinct().Count() > 1;
+        bool several = _scheduler.Due.Where(r => r.Important).Select(r => r.AccountId).Distinct().Count() > 1;
 
         if (several) ShowAllReminders();
         else if (_importantAccount is { } account) Folders.SelectReminders(account);
