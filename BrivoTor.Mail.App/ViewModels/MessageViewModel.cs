@@ -13,7 +13,7 @@ public sealed partial class MessageViewModel : ObservableObject
 {
     private readonly IMessageReader reader;
     private readonly IMailActions actions;
-    private readonly AttachmentFiles attachments;
+    private readonly AttachmentFiles attachmentFiles;
     private readonly Composer composer;
     private readonly ReminderService reminders;
     private readonly IRemoteContentStore remoteContent;
@@ -34,11 +34,11 @@ public sealed partial class MessageViewModel : ObservableObject
     private CancellationTokenSource? _loading;
     private CancellationTokenSource? _abandoned;
 
-    public MessageViewModel(IMessageReader reader, IMailActions actions, AttachmentFiles attachments, Composer composer, ReminderService reminders, IRemoteContentStore remoteContent, IMailCache mail, HeaderViewer headers, IPinStore pins, Printer printer, AuthenticationViewer analysis, ILocalMail localMail, Transfers transfers, ViewState view, IContactStore contacts, PeopleOpener people, IMailSender sender, IOutboxSender outbox, KnownSenders knownSenders)
+    public MessageViewModel(IMessageReader reader, IMailActions actions, AttachmentFiles attachmentFiles, Composer composer, ReminderService reminders, IRemoteContentStore remoteContent, IMailCache mail, HeaderViewer headers, IPinStore pins, Printer printer, AuthenticationViewer analysis, ILocalMail localMail, Transfers transfers, ViewState view, IContactStore contacts, PeopleOpener people, IMailSender sender, IOutboxSender outbox, KnownSenders knownSenders)
     {
         this.reader = reader;
         this.actions = actions;
-        this.attachments = attachments;
+        this.attachmentFiles = attachmentFiles;
         this.composer = composer;
         this.reminders = reminders;
         this.remoteContent = remoteContent;
@@ -302,7 +302,7 @@ public sealed partial class MessageViewModel : ObservableObject
         Content = content;
         Attachments = message is null || content is null
             ? []
-            : AttachmentItem.For(attachments, new StoredAttachments(reader, message), content.Attachments);
+            : AttachmentItem.For(attachmentFiles, new StoredAttachments(reader, message), content.Attachments);
     }
 
     private bool PicturesAllowed(MessageSummary message, MessageContent? content)
