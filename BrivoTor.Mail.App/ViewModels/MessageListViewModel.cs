@@ -441,7 +441,7 @@ public sealed partial class MessageListViewModel : ObservableObject
         SearchText = "";
         Selected = null;
         _limit = ChunkSize;
-        Page = folder is not null && _lastSelected.TryGetValue(folder.Id, out var last2) ? last2.Page : 1;
+        Page = folder is not null && _lastSelected.TryGetValue(folder.Id, out var remembered) ? remembered.Page : 1;
         NotifyPaging();
         Reload(rebuild: true);
     }
@@ -849,7 +849,7 @@ public sealed partial class MessageListViewModel : ObservableObject
             var held = 0;
             // A put-back row always comes in, as does an appended one outside the pinned group.
             CollectionMerge.MergeFrom(_rows, loaded, r => r.Message.Id, HoldNewRows
-                ? (MessageRow r, bool isAppend) => { if (IsPutBack(r) || isAppend && r.Group != "Pinned") return true; held++; return false; }
+                ? (MessageRow r, bool isAppend) => { if (IsPutBack(r) || isAppend && r.Group != MessageRow.PinnedGroup) return true; held++; return false; }
                 : null);
             HeldNotice = held > 0 ? $"{held:N0} new" : null;
             RestoreSelection(selectedId);
@@ -910,8 +910,7 @@ public sealed partial class MessageListViewModel : ObservableObject
             var folder = folders[m.FolderId];
             var key = MessageKey.Of(m);
             var pinned = pins.TryGetValue(folder.AccountId, out var set) ? set : pins[folder.AccountId] = _pins.GetPinned(folder.AccountId);
-            string? context;
-            context = !showFolder ? null
+            string? context = !showFolder ? null
                 : accountAddresses is { Count: > 1 } && accountAddresses.TryGetValue(folder.AccountId, out var address) && address != ""
                     ? $"{folder.Name} · {address}"
                     : folder.Name;
