@@ -127,10 +127,10 @@ internal sealed class FolderSynchronizer
             _cache.SetProviderPath(folderId, folder.FullName);
             previous = null;
         }
-        else if (previous is null && _cache.ProviderPathOf(folderId) is null && folder is ImapFolder imap2)
+        else if (previous is null && _cache.ProviderPathOf(folderId) is null && folder is ImapFolder imapFolder)
         {
             // First sync: record the path the cache is being filled under.
-            _cache.SetProviderPath(folderId, imap2.FullName);
+            _cache.SetProviderPath(folderId, imapFolder.FullName);
         }
 
         // A changed numbering discarded the cache above and left no saved
@@ -377,7 +377,7 @@ internal sealed class FolderSynchronizer
             FromAddress: from?.Address,  // null = unknown, same fallback
             ToDisplay: string.Join(", ", e.To.Mailboxes.Select(DisplayName)),
             Date: ArrivalDate(s.InternalDate, e.Date),
-            Size: (long)(s.Size ?? 0),
+            Size: s.Size ?? 0,
             Flags: ToFlags(s.Flags),
             HasAttachments: AttachmentRule.HasAny(s.Body),
             Preview: s.PreviewText is { } snippet ? Previews.From(snippet) : null,
@@ -389,8 +389,8 @@ internal sealed class FolderSynchronizer
     static MessageCategory CategoryOf(IMessageSummary s) =>
         MessageCategoryRule.Decide(
             s.Envelope?.From.Mailboxes.FirstOrDefault()?.Address,
-            s.Headers?[(HeaderId)75],
-            s.Headers?[(HeaderId)88]);
+            s.Headers?[HeaderId.ListUnsubscribe],
+            s.Headers?[HeaderId.Precedence]);
 
     /// <summary>The date Mail shows and sorts on: when the account said the
     /// message arrived, not when its sender typed the Date header. The Date
