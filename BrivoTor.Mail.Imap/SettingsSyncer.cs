@@ -335,7 +335,7 @@ public sealed class SettingsSyncer : IDisposable
                 Headers = new HeaderSet(SyncMessage.Headers),
             }, ct);
 
-        var tooBig = headers.Where(h => h.Size is > 32u * 1024 * 1024).Select(h => h.UniqueId).ToHashSet();
+        var tooBig = headers.Where(h => h.Size > SyncMessage.MaxMessageBytes).Select(h => h.UniqueId).ToHashSet();
 
         async Task<SyncDocument?> FetchDocument(UniqueId uid)
         {
@@ -345,7 +345,7 @@ public sealed class SettingsSyncer : IDisposable
 
         var scan = SyncFolderScan.Classify(
             headers.Select(h => new ScanEntry(h.UniqueId, h.Headers is { } header ? SyncMessage.ReadEnvelope(header) : null)),
-            _data.DeviceId, _clock.GetUtcNow(), 1, PruneAfter);
+            _data.DeviceId, _clock.GetUtcNow(), SyncDocument.CurrentFormat, PruneAfter);
 
         foreach (var uid in _parsed.Keys.Where(uid => headers.All(h => h.UniqueId != uid)).ToList())
             _parsed.Remove(uid);                                // renumbered or expunged
@@ -355,7 +355,7 @@ public sealed class SettingsSyncer : IDisposable
 
         // This machine's own copy is read unless it is the one this machine last wrote.
         if (scan.OwnKeep is var (ownUid, env)
-            && env.Format <= 1
+            && env.Format <= SyncDocument.CurrentFormat
             && env.Written != _lastWritten
             && !_parsed.ContainsKey(ownUid))
             _parsed[ownUid] = await FetchDocument(ownUid);
@@ -367,7 +367,7 @@ public sealed class SettingsSyncer : IDisposable
 
     /// <summary>Remote copies first, then this machine's own — those that could be parsed.</summary>
     private List<SyncDocument> Documents(FolderScan scan) =>
-        scan.Remote.Select(r => r.Uid).Concat(scan.OwnKeep is { } g ? [g.Uid] : [])
+        scan.Remote.Select(r => r.Uid).Concat(scan.OwnKeep is { } own ? [own.Uid] : [])
             .Select(uid => _parsed.GetValueOrDefault(uid))
             .OfType<SyncDocument>().ToList();
 
