@@ -18,7 +18,7 @@ namespace BrivoTor.Mail.Imap;
 internal sealed class AccountSyncer
 {
     internal const int ChangeTries = 3;
-    private const string ListFoldersRequest = "";
+    private const string WakeRequest = "";
     private static readonly TimeSpan InboxCheckInterval = TimeSpan.FromMinutes(1);
     private static readonly TimeSpan MinRetryDelay = TimeSpan.FromSeconds(10);
     private static readonly TimeSpan MaxRetryDelay = TimeSpan.FromMinutes(5);
@@ -97,7 +97,7 @@ internal sealed class AccountSyncer
     public void RequestFolderList()
     {
         _folderListRequested = true;
-        _requests.Writer.TryWrite("");
+        _requests.Writer.TryWrite(WakeRequest);
     }
 
     /// <summary>
@@ -106,7 +106,7 @@ internal sealed class AccountSyncer
     /// </summary>
     public void Retry()
     {
-        _requests.Writer.TryWrite("");
+        _requests.Writer.TryWrite(WakeRequest);
     }
 
     /// <summary>
@@ -476,11 +476,8 @@ internal sealed class AccountSyncer
                 break;
             case PendingOpKind.Move:
                 {
-                    var id = queued.Id;
-                    var source = folder;
-                    var ids = uids;
                     var destination = await client.GetFolderAsync(queued.TargetPath, ct);
-                    return Moved(id, await source.MoveToAsync(ids, destination, ct));
+                    return Moved(queued.Id, await folder.MoveToAsync(uids, destination, ct));
                 }
             case PendingOpKind.Delete:
                 // Marked \Deleted and then expunged, so the messages are gone from the server.
@@ -524,7 +521,7 @@ internal sealed class AccountSyncer
         while (_requests.Reader.TryRead(out var path))
         {
             // Empty: the kick behind Retry and RequestFolderList, nothing to bring up to date.
-            if (path == ListFoldersRequest) continue;
+            if (path == WakeRequest) continue;
             MoveToFront(path);
             _requested.Add(path);
         }
