@@ -76,13 +76,13 @@ public sealed class AccountDiscovery : IAccountDiscovery
             return answer;
 
         // Then the domain's own AutoConfig documents, at either of the two usual addresses.
-        foreach (var fromMe in new[]
+        foreach (var url in new[]
                  {
                      "https://autoconfig." + domain + "/mail/config-v1.1.xml?emailaddress="
                          + Uri.EscapeDataString(email),
                      "https://" + domain + "/.well-known/autoconfig/mail/config-v1.1.xml"
                  })
-            if (await FromAutoconfigAsync(fromMe, email, DiscoverySource.Server, token) is { } fromServer)
+            if (await FromAutoconfigAsync(url, email, DiscoverySource.Server, token) is { } fromServer)
                 return fromServer;
 
         // Up first, where the details a domain publishes itself are: an organisation that has

@@ -29,9 +29,9 @@ internal static class SyncFolderScan
 
         var remote = new List<(UniqueId Uid, SyncEnvelope Envelope)>();
         var tooNew = new List<string>();
-        foreach (var pair in others.GroupBy(e => e.Envelope!.Device))
+        foreach (var byDevice in others.GroupBy(e => e.Envelope!.Device))
         {
-            var winner = pair.OrderByDescending(e => e.Envelope!.Written)
+            var winner = byDevice.OrderByDescending(e => e.Envelope!.Written)
                              .ThenByDescending(e => e.Uid.Id).First();
             if (winner.Envelope!.Format <= currentFormat)
                 remote.Add((winner.Uid, winner.Envelope));

@@ -43,12 +43,12 @@ internal sealed record SyncPlan(
     /// </summary>
     public static IEnumerable<int> BatchSizes(int count)
     {
-        const int Start = 50, Try = 200;
+        const int Start = 50, Max = 200;
         for (int size = Start, done = 0; done < count; done += size)
         {
             if (done > 0)
             {
-                size = Math.Min(size * 2, Try);
+                size = Math.Min(size * 2, Max);
             }
             yield return Math.Min(size, count - done);
         }
