@@ -35,28 +35,28 @@ public static class ContactImport
             foreach (var address in contact.Addresses)
                 byAddress.TryAdd(address, contact.Id);
 
-        var updated = new List<string>();      // ids of contacts that are new
+        var addedIds = new List<string>();     // ids of contacts that are new
         foreach (var raw in incoming)
         {
-            var removed = raw.Normalize();
-            if (removed.IsBlank) continue;
+            var contact = raw.Normalize();
+            if (contact.IsBlank) continue;
 
-            var id = working.ContainsKey(removed.Id)
-                ? removed.Id
-                : removed.SourceKey is { } key && working.Values.FirstOrDefault(c => c.SourceKey == key) is { } keyed
+            var id = working.ContainsKey(contact.Id)
+                ? contact.Id
+                : contact.SourceKey is { } key && working.Values.FirstOrDefault(c => c.SourceKey == key) is { } keyed
                     ? keyed.Id
-                    : removed.Addresses.Select(address => byAddress.GetValueOrDefault(address))
+                    : contact.Addresses.Select(address => byAddress.GetValueOrDefault(address))
                                        .FirstOrDefault(id => id is not null);
 
             if (id is null)
             {
-                working[removed.Id] = removed;
-                updated.Add(removed.Id);
-                Index(removed);
+                working[contact.Id] = contact;
+                addedIds.Add(contact.Id);
+                Index(contact);
                 continue;
             }
 
-            var merged = Fill(working[id], removed);
+            var merged = Fill(working[id], contact);
             if (!ReferenceEquals(merged, working[id]))
             {
                 working[id] = merged;
@@ -66,7 +66,7 @@ public static class ContactImport
 
         // "Updated" counts GAINS, not contacts touched: the same example file matching every
         // contact seen before says "0 updated", and that is what "already loaded" looks like.
-        var added   = updated.Select(id => working[id]).ToList();
+        var added   = addedIds.Select(id => working[id]).ToList();
         var changed = original.Keys
                               .Where(id => !ReferenceEquals(working[id], original[id]))
                               .Select(id => working[id])

@@ -75,10 +75,10 @@ public static class VCard
         var sb = new StringBuilder();
         Line(sb, "BEGIN:VCARD");
         // The name this client works with beats the displayed one.
-        var standard = contact.Name.Length > 0 ? contact.Name : contact.Subtitle;
+        var formattedName = contact.Name.Length > 0 ? contact.Name : contact.Subtitle;
         Line(sb, "VERSION:3.0");
         Line(sb, "UID:" + Escape(contact.Id));
-        Line(sb, "FN:" + Escape(standard));
+        Line(sb, "FN:" + Escape(formattedName));
         Line(sb, "N:" + string.Join(';',
             StructuredName(contact.Name, stored).Select(Escape)));
         foreach (var address in contact.Addresses)

@@ -60,7 +60,7 @@ public static class MoreSpaceRule
         var storage = quota.Storage
             ?? throw new ArgumentException("No storage limit to add to.", nameof(quota));
         var messages = quota.Messages;
-        var n = NewMessageLimit(messages, pricing, gigabytes);
+        var messageLimit = NewMessageLimit(messages, pricing, gigabytes);
         var body = new StringBuilder();
         body.Append(System.Globalization.CultureInfo.InvariantCulture,
             $"Please add {gigabytes} GB to the mailbox for:\n\n");
@@ -71,7 +71,7 @@ public static class MoreSpaceRule
         body.Append(System.Globalization.CultureInfo.InvariantCulture,
             $"Now:        {Gigabytes(storage.Limit)}{Count(messages?.Limit)}\n");
         body.Append(System.Globalization.CultureInfo.InvariantCulture,
-            $"Requested:  {Gigabytes(NewStorageLimit(storage, gigabytes))}{Count(n)} ({gigabytes} GB more)\n");
+            $"Requested:  {Gigabytes(NewStorageLimit(storage, gigabytes))}{Count(messageLimit)} ({gigabytes} GB more)\n");
         body.Append(System.Globalization.CultureInfo.InvariantCulture,
             $"Price:      {Money(MonthlyPrice(pricing, gigabytes))} a month ({Money(pricing.PricePerGigabyte)} per GB)\n\n");
         body.Append(System.Globalization.CultureInfo.InvariantCulture,

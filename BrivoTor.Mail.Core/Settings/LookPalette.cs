@@ -38,7 +38,7 @@ public static class LookPalette
 		var sunken = Step(background, dark ? 9 : -11);
 		var raised = Step(background, dark ? 18 : 21);
 		var panel = Mix(background, text, 0.2);
-		var cut = Mix(highlight, background, 0.1);
+		var hover = Mix(highlight, background, 0.1);
 		var pressed = Mix(highlight, background, 0.2);
 
 		// What sits ON the accent: white on a dark accent, black on a light one.
@@ -81,7 +81,7 @@ public static class LookPalette
 		// Accent fills with their hover and pressed shades.
 		Set(highlight, "AccentFillColorDefaultBrush", "AccentButtonBackground",
 			"CheckBoxCheckBackgroundFillChecked", "CheckBoxCheckBackgroundStrokeChecked");
-		Set(cut, "AccentFillColorSecondaryBrush", "AccentButtonBackgroundPointerOver",
+		Set(hover, "AccentFillColorSecondaryBrush", "AccentButtonBackgroundPointerOver",
 			"CheckBoxCheckBackgroundFillCheckedPointerOver", "CheckBoxCheckBackgroundStrokeCheckedPointerOver");
 		Set(pressed, "AccentFillColorTertiaryBrush", "AccentButtonBackgroundPressed",
 			"CheckBoxCheckBackgroundFillCheckedPressed", "CheckBoxCheckBackgroundStrokeCheckedPressed");
