@@ -62,7 +62,7 @@ public sealed record ListUnsubscribe(MailtoLink? Mailto, Uri? Web)
             {
                 // Only a real recipient counts: a bare `mailto:` is of no use to click.
                 mailto ??= MailtoLink.Parse(u) is { } link && link.To is { Count: > 0 }
-                    ? link : null!;
+                    ? link : null;
             }
             else if (web is null && Uri.TryCreate(u, UriKind.Absolute, out var parsed)
                 && parsed.Scheme is "http" or "https")

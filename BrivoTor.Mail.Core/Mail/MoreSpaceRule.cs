@@ -32,7 +32,7 @@ public static class MoreSpaceRule
     /// <summary>The message count the grant brings with it, where one is
     /// limited at all.</summary>
     public static long? NewMessageLimit(QuotaUse? messages, StoragePricing pricing, int gigabytes) =>
-        messages is null ? null : messages.Limit + (long)gigabytes * pricing.MessagesPerGigabyte;
+        messages is null ? null : messages.Limit + gigabytes * pricing.MessagesPerGigabyte;
 
     // Dollars everywhere, whatever the reader's region: a support request
     // is read by somebody who will say yes or no to it.

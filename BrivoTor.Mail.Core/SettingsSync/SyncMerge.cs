@@ -23,9 +23,9 @@ public static class SyncMerge
 {
     public static MergeResult Merge(SyncDocument local, IReadOnlyList<SyncDocument> remotes)
     {
-        var current = remotes.Where(r => r.Format <= 1).ToList();
+        var current = remotes.Where(r => r.Format <= SyncDocument.CurrentFormat).ToList();
 
-        var skipped = remotes.Where(r => r.Format > 1)
+        var skipped = remotes.Where(r => r.Format > SyncDocument.CurrentFormat)
             .Select(r => r.Machine).Distinct().ToList();
 
         var merged = new SyncDocument

@@ -1,5 +1,5 @@
 using System;
-using UpdateModes = BrivoTor.Mail.Core.Settings.UpdateMode;
+using BrivoTor.Mail.Core.Settings;
 
 namespace BrivoTor.Mail.Core.Updates;
 
@@ -21,24 +21,24 @@ public static class UpdatePolicy
     public static readonly TimeSpan RetryInterval = TimeSpan.FromMinutes(15);
 
     // Whether the background timer runs at all. Manual never checks on its own.
-    public static bool ChecksOnATimer(UpdateModes mode) => mode != UpdateModes.ManualOnly;
+    public static bool ChecksOnATimer(UpdateMode mode) => mode != UpdateMode.ManualOnly;
 
     // When the next check should happen. Anything but a completed check comes back in
     // minutes rather than at the next scheduled check.
     public static TimeSpan NextCheck(CheckOutcome outcome) =>
-        outcome == default(CheckOutcome) ? CheckInterval : RetryInterval;
+        outcome == CheckOutcome.Ok ? CheckInterval : RetryInterval;
 
     // Whether a check is allowed to *take* the update rather than only learn of it.
     // Manual only downloads when the person asked for the check.
-    public static bool ShouldDownload(UpdateModes mode, bool userInitiated) =>
-        mode != UpdateModes.ManualOnly || userInitiated;
+    public static bool ShouldDownload(UpdateMode mode, bool userInitiated) =>
+        mode != UpdateMode.ManualOnly || userInitiated;
 
     // Whether a downloaded update is applied when the program closes. Only Automatic — the
     // mode that already takes updates unasked.
-    public static bool AppliesOnExit(UpdateModes mode) => mode == UpdateModes.AutoInstall;
+    public static bool AppliesOnExit(UpdateMode mode) => mode == UpdateMode.AutoInstall;
 
     // Whether a downloaded update is applied when the program starts. Only Automatic.
-    public static bool AppliesAtStartup(UpdateModes mode) => mode == UpdateModes.AutoInstall;
+    public static bool AppliesAtStartup(UpdateMode mode) => mode == UpdateMode.AutoInstall;
 
     // True when the version tried at the last start is the one still pending.
     public static bool StartupInstallFailedBefore(string? triedAtLastStart, string pendingVersion) =>
