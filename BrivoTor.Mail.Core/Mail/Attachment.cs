@@ -2,13 +2,13 @@ namespace BrivoTor.Mail.Core.Mail;
 
 /// <summary>
 /// Header-only view of an attachment — enough to render the attachment line
-/// and ask packet 1 for the bytes, without fetching the attachment itself.
+/// and ask the reader for the bytes, without fetching the attachment itself.
 /// </summary>
 /// <remarks>
 /// <para>
-/// <c>Index</c> is positional — the attachment's ordinal in packet 1's
-/// stream, counting from 0. It is what
-/// <see cref="IMailPackets.ReadAttachmentAsync"/> takes.
+/// <c>Index</c> is positional — the attachment's ordinal among the message's
+/// attachment parts, counting from 0. It is what
+/// <see cref="IMessageReader.ReadAttachmentsAsync"/> keys the bytes by.
 /// </para>
 /// <para>Size is the declared decoded size; 0 means not reported.</para>
 /// </remarks>

@@ -1,7 +1,7 @@
 namespace BrivoTor.Mail.Core.Mail;
 
 /// <summary>
-/// One address as it appears in packet 0 — a display name and the mailbox
+/// One address as it appears in a header — a display name and the mailbox
 /// it names. Address is the identity; Name is decoration attached by the
 /// sender and may be empty.
 /// </summary>

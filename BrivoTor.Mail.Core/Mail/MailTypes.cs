@@ -141,7 +141,7 @@ public static class LocalMail
 /// <summary>
 /// The rule for the Look prompt: when to ask, whether to ask now, and who may
 /// ask. Decided from values rather than from the window, so the timing and the
-/// activation checks can be tested without an Avalonia window.
+/// activation checks can be tested without a WPF window.
 /// </summary>
 public static class LookTipRule
 {

@@ -4,7 +4,7 @@ namespace BrivoTor.Mail.Core.Settings;
 public static class TextSizes
 {
     /// <summary>
-    /// The reader's share of that scale — Small is the comfortable default, the rest open up.
+    /// The reader's share of that scale — Medium is the comfortable default, the rest open up.
     /// A factor only; the platform turns it into glyph sizes and line spacing.
     /// </summary>
     public static double Scale(TextSize size) => size switch

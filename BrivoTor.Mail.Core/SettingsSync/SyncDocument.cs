@@ -12,7 +12,7 @@ public sealed record PrimarySenderRow(string Address, SyncMeta Meta);
 /// is the verbatim vCard export - the authoritative round-trip payload; the scalar fields are a plain copy
 /// of that card's first value for each, refreshed as a DERIVED CACHE and not synced separately.
 /// <para>
-/// Four fields carry an imported contact's provenance (see <c>ImportSource</c>) and default to
+/// Four fields carry an imported contact's provenance (see <see cref="Contacts.ContactSources"/>) and default to
 /// absent on a contact authored in the app. <see cref="Source"/> is the typed origin tag; <see cref="SourceKey"/>
 /// the origin mailbox's stable key; <see cref="Phone"/> and <see cref="Company"/> the profile taken alongside
 /// the email.
