@@ -62,7 +62,7 @@ public sealed record ListUnsubscribe(MailtoLink? Mailto, Uri? Web)
             {
                 // Only a real recipient counts: a bare `mailto:` is of no use to click.
                 mailto ??= MailtoLink.Parse(u) is { } link && link.To is { Count: > 0 }
-                    ? link : null!;
+                    ? link : null;
             }
             else if (web is null && Uri.TryCreate(u, UriKind.Absolute, out var parsed)
                 && parsed.Scheme is "http" or "https")
@@ -141,7 +141,7 @@ public static class LocalMail
 /// <summary>
 /// The rule for the Look prompt: when to ask, whether to ask now, and who may
 /// ask. Decided from values rather than from the window, so the timing and the
-/// activation checks can be tested without an Avalonia window.
+/// activation checks can be tested without a WPF window.
 /// </summary>
 public static class LookTipRule
 {

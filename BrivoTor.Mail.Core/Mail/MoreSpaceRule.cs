@@ -32,7 +32,7 @@ public static class MoreSpaceRule
     /// <summary>The message count the grant brings with it, where one is
     /// limited at all.</summary>
     public static long? NewMessageLimit(QuotaUse? messages, StoragePricing pricing, int gigabytes) =>
-        messages is null ? null : messages.Limit + (long)gigabytes * pricing.MessagesPerGigabyte;
+        messages is null ? null : messages.Limit + gigabytes * pricing.MessagesPerGigabyte;
 
     // Dollars everywhere, whatever the reader's region: a support request
     // is read by somebody who will say yes or no to it.
@@ -60,7 +60,7 @@ public static class MoreSpaceRule
         var storage = quota.Storage
             ?? throw new ArgumentException("No storage limit to add to.", nameof(quota));
         var messages = quota.Messages;
-        var n = NewMessageLimit(messages, pricing, gigabytes);
+        var messageLimit = NewMessageLimit(messages, pricing, gigabytes);
         var body = new StringBuilder();
         body.Append(System.Globalization.CultureInfo.InvariantCulture,
             $"Please add {gigabytes} GB to the mailbox for:\n\n");
@@ -71,7 +71,7 @@ public static class MoreSpaceRule
         body.Append(System.Globalization.CultureInfo.InvariantCulture,
             $"Now:        {Gigabytes(storage.Limit)}{Count(messages?.Limit)}\n");
         body.Append(System.Globalization.CultureInfo.InvariantCulture,
-            $"Requested:  {Gigabytes(NewStorageLimit(storage, gigabytes))}{Count(n)} ({gigabytes} GB more)\n");
+            $"Requested:  {Gigabytes(NewStorageLimit(storage, gigabytes))}{Count(messageLimit)} ({gigabytes} GB more)\n");
         body.Append(System.Globalization.CultureInfo.InvariantCulture,
             $"Price:      {Money(MonthlyPrice(pricing, gigabytes))} a month ({Money(pricing.PricePerGigabyte)} per GB)\n\n");
         body.Append(System.Globalization.CultureInfo.InvariantCulture,
