@@ -52,7 +52,7 @@ internal sealed class FolderSynchronizer
 
     /// <summary>
     /// Ask the server for a plain-text preview with every header pass, building
-    /// <see cref="BrivoTor.Mail.Core.Mail.EmailSummary.Preview"/> in the same
+    /// <see cref="BrivoTor.Mail.Core.Mail.MessageSummary.Preview"/> in the same
     /// round-trip.
     /// </summary>
     public bool ServerPreviews { get; set; }

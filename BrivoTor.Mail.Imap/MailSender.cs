@@ -41,13 +41,13 @@ public sealed class MailSender : IMailSender
     }
 
     // `keepRecord: false` never files a copy in Sent.
-    public void Send(Draft draft, BrivoTor.Mail.Core.Mail.DraftSource replaces, MessageSummary? answers = null, bool keepRecord = true)
+    public void Send(Draft draft, DraftSource replaces, MessageSummary? answers = null, bool keepRecord = true)
     {
         var account = _sessions.Account(draft.AccountId);
         var message = MimeBuilder.Build(account, draft, strict: true);
 
         if (!message.To.Mailboxes.Any() && !message.Cc.Mailboxes.Any() && !message.Bcc.Mailboxes.Any())
-            throw new BrivoTor.Mail.Core.Mail.MailException("Add at least one recipient.");
+            throw new MailException("Add at least one recipient.");
 
         // The marker travels in the message, not the caller's memory, so a queued send that goes off
         // after a restart still keeps no record.
@@ -69,7 +69,7 @@ public sealed class MailSender : IMailSender
     private async Task SmtpSendAsync(Account account, MimeMessage message, CancellationToken ct)
     {
         var secret = _credentials.GetSmtpPassword(account.Id)
-                     ?? throw new BrivoTor.Mail.Core.Mail.MailException("No password is saved for this account.");
+                     ?? throw new MailException("No password is saved for this account.");
 
         SmtpClient smtp;
         try
@@ -80,9 +80,9 @@ public sealed class MailSender : IMailSender
             try { await smtp.SendAsync(message, ct); }
             catch { smtp.Dispose(); throw; }
         }
-        catch (Exception ex) when (ex is not OperationCanceledException and not BrivoTor.Mail.Core.Mail.MailException)
+        catch (Exception ex) when (ex is not OperationCanceledException and not MailException)
         {
-            throw new BrivoTor.Mail.Core.Mail.MailException(MailConnection.Describe(ex, account.Smtp), ex);
+            throw new MailException(MailConnection.Describe(ex, account.Smtp), ex);
         }
 
         using (smtp)
@@ -118,12 +118,12 @@ public sealed class MailSender : IMailSender
     /// <summary>
     /// After a send: removes the draft the message replaces, then files the sent copy when one is to be kept.
     /// </summary>
-    internal async Task FileAfterSendAsync(string accountId, MimeMessage message, BrivoTor.Mail.Core.Mail.DraftSource replaces,
+    internal async Task FileAfterSendAsync(string accountId, MimeMessage message, DraftSource replaces,
         bool keepRecord, CancellationToken ct)
     {
         // When this send finished a draft, the edit is replaced by what was sent: the half-written original goes.
         try { await RemoveDraftAsync(accountId, replaces, ct); }
-        catch (BrivoTor.Mail.Core.Mail.MailException e) when (!(e.InnerException is { } stop
+        catch (MailException e) when (!(e.InnerException is { } stop
              ? MailConnection.IsUnreachable(stop) : !_reachability!.IsReachable(accountId)))
         {
             // Not a matter of reach: the message is already out, and a stale draft is no reason to fail it.
@@ -136,8 +136,8 @@ public sealed class MailSender : IMailSender
     /// Saves a draft without touching the network at all - for when the mail server is unreachable but the
     /// user has already decided to save.
     /// </summary>
-    public BrivoTor.Mail.Core.Mail.DraftSource SaveDraftLocally(Draft draft,
-        BrivoTor.Mail.Core.Mail.DraftSource replaces)
+    public DraftSource SaveDraftLocally(Draft draft,
+        DraftSource replaces)
     {
         var account = _sessions.Account(draft.AccountId);
         return KeepLocally(account, MimeBuilder.Build(account, draft, strict: false), replaces);
@@ -153,8 +153,8 @@ public sealed class MailSender : IMailSender
     /// Appends a draft to the account's Drafts folder and flags it as a draft, so reopening it lets it
     /// be edited rather than sending it.
     /// </summary>
-    public async Task<BrivoTor.Mail.Core.Mail.DraftSource> SaveDraftAsync(Draft draft,
-        BrivoTor.Mail.Core.Mail.DraftSource replaces, CancellationToken ct)
+    public async Task<DraftSource> SaveDraftAsync(Draft draft,
+        DraftSource replaces, CancellationToken ct)
     {
         var account = _sessions.Account(draft.AccountId);
 
@@ -170,18 +170,18 @@ public sealed class MailSender : IMailSender
             var (kept, _) = await AppendDraftAsync(account.Id, message, replaces, ct);
             return kept;
         }
-        catch (BrivoTor.Mail.Core.Mail.MailException e) when (e.InnerException is { } stop && MailConnection.IsUnreachable(stop))
+        catch (MailException e) when (e.InnerException is { } stop && MailConnection.IsUnreachable(stop))
         {
             // Reachability can change between the pre-check above and here - keep the draft locally rather than lose it.
             return KeepLocally(account, message, replaces);
         }
     }
 
-    internal async Task<(BrivoTor.Mail.Core.Mail.DraftSource Kept, string? SwapWarning)> AppendDraftAsync(string accountId, MimeMessage message,
-        BrivoTor.Mail.Core.Mail.DraftSource replaces, CancellationToken ct)
+    internal async Task<(DraftSource Kept, string? SwapWarning)> AppendDraftAsync(string accountId, MimeMessage message,
+        DraftSource replaces, CancellationToken ct)
     {
         var drafts = FolderFor(accountId, FolderRole.Drafts)
-                     ?? throw new BrivoTor.Mail.Core.Mail.MailException("This account has no Drafts folder.");
+                     ?? throw new MailException("This account has no Drafts folder.");
 
         var saved = await AppendAsync(accountId, drafts.Path, message, MessageFlags.Draft | MessageFlags.Seen, ct);
 
@@ -194,13 +194,13 @@ public sealed class MailSender : IMailSender
         if (replaces.LocalId is { } local) _local.Remove(local);
 
         var kept = saved is { } u
-            ? new BrivoTor.Mail.Core.Mail.DraftSource(drafts.Id, u.Validity, u.Id, null)
-            : BrivoTor.Mail.Core.Mail.DraftSource.None;
+            ? new DraftSource(drafts.Id, u.Validity, u.Id, null)
+            : DraftSource.None;
         return (kept, stale);
     }
 
     /// <summary>A copy only ever held on this machine, waiting - as a message, like any other - for a way onto the server.</summary>
-    private BrivoTor.Mail.Core.Mail.DraftSource KeepLocally(Account account, MimeMessage message, BrivoTor.Mail.Core.Mail.DraftSource replaces)
+    private DraftSource KeepLocally(Account account, MimeMessage message, DraftSource replaces)
         => replaces.ServerPart with { LocalId = Keep(account, LocalMailKind.Draft, message, replaces, null) };
 
     /// <summary>
@@ -208,7 +208,7 @@ public sealed class MailSender : IMailSender
     /// is. One door in for drafts kept locally and messages that could not be sent yet.
     /// </summary>
     private long Keep(Account account, LocalMailKind kind, MimeMessage message,
-        BrivoTor.Mail.Core.Mail.DraftSource replaces, (long FolderId, uint Uid)? answers)
+        DraftSource replaces, (long FolderId, uint Uid)? answers)
     {
         if (replaces.LocalId is { } local)
         {
@@ -267,7 +267,7 @@ public sealed class MailSender : IMailSender
     /// UIDVALIDITY still matches the one it was issued under. Returns a warning when it could not be removed.
     /// </summary>
     private async Task<string?> RemoveDraftAsync(string accountId,
-        BrivoTor.Mail.Core.Mail.DraftSource replaces, CancellationToken ct)
+        DraftSource replaces, CancellationToken ct)
     {
         // Nothing on the server to replace.
         if (replaces.ServerUid is not { } uid) return null;

@@ -1,4 +1,5 @@
 using BrivoTor.Mail.Core.Mail;
+using BrivoTor.Mail.Core.Sync;
 using MimeKit;
 
 namespace BrivoTor.Mail.Imap;
@@ -11,7 +12,7 @@ public sealed class OutboxSender : IOutboxSender, IDisposable
 {
     private static readonly TimeSpan RetryInterval = TimeSpan.FromMinutes(2);
 
-    private BrivoTor.Mail.Core.Mail.ILocalMail _localMail;
+    private ILocalMail _localMail;
     private IReachability _reachability;
     private MailSender _sender;
     private ImapSessions _sessions;
@@ -20,7 +21,7 @@ public sealed class OutboxSender : IOutboxSender, IDisposable
     // How long disposing waits for a run in progress; a row it does not finish stays queued for the next start.
     private static readonly TimeSpan ExitGrace = TimeSpan.FromSeconds(5);
 
-    private BrivoTor.Mail.Core.Sync.ISyncEngine _sync;
+    private ISyncEngine _sync;
     private Timer? _timer;
     private Action? _onReachability;
 
@@ -32,7 +33,7 @@ public sealed class OutboxSender : IOutboxSender, IDisposable
     /// moving offline mail.</summary>
     public event Action<string, string?>? ActivityChanged;
 
-    public OutboxSender(BrivoTor.Mail.Core.Mail.ILocalMail localMail, IReachability reachability, MailSender sender, ImapSessions sessions, BrivoTor.Mail.Core.Sync.ISyncEngine sync)
+    public OutboxSender(ILocalMail localMail, IReachability reachability, MailSender sender, ImapSessions sessions, ISyncEngine sync)
     {
         _localMail = localMail;
         _reachability = reachability;
