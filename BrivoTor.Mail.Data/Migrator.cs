@@ -32,7 +32,7 @@ internal static class Migrator
 		}
 	}
 
-	/// <summary>How an existing database file relates to this build's migrations - <see cref="Usable"/> is
+	/// <summary>How an existing database file relates to this build's migrations - <see cref="SchemaFit.Usable"/> is
 	/// "no file yet", "no version yet" and "within our range" alike.</summary>
 	public static SchemaFit Fit(string path, string database)
 	{
